@@ -1,0 +1,11 @@
+namespace Ixtatra.App.ViewModels
+{
+	public enum RunKind
+	{
+		None,
+		Simulate,
+		Backup,
+		Restore,
+		Cleanup
+	}
+}

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Ixtatra.App.Views;
+
+public partial class MainWindow : Window
+{
+}
