@@ -1,0 +1,23 @@
+using System.Collections.Concurrent;
+using Ixtatra.Core.Secrets;
+
+namespace Ixtatra.Infrastructure.Secrets;
+
+/// <summary>Keeps secrets for the lifetime of the process only.</summary>
+public sealed class MemorySecretStore : ISecretStore
+{
+    private readonly ConcurrentDictionary<string, byte[]> _entries = new();
+
+    public Task<byte[]?> GetAsync(string id, CancellationToken ct) =>
+        Task.FromResult(_entries.TryGetValue(id, out var value) ? (byte[]?)value.ToArray() : null);
+
+    public Task ApplyAsync(IReadOnlyDictionary<string, byte[]?> entries, CancellationToken ct = default)
+    {
+        foreach (var (id, value) in entries)
+        {
+            if (value is null) _entries.TryRemove(id, out _);
+            else _entries[id] = value.ToArray();
+        }
+        return Task.CompletedTask;
+    }
+}
