@@ -18,5 +18,7 @@ namespace Ixtatra.App.Localization
         public static string FileManager_WrittenTimes => L(43,"FileManager_WrittenTimes");
         public static string FileManager_Generations => L(44,"FileManager_Generations");
         public static string FileOps_ConfirmDelete => L(45,"FileOps_ConfirmDelete");
+        public static string SettingsWindow_ProfilesGroupTitle => L(46,"SettingsWindow_ProfilesGroupTitle");
+        public static string SettingsWindow_SelectBackupDirectory => L(47,"SettingsWindow_SelectBackupDirectory");
     }
 }

@@ -4,7 +4,7 @@ using Ixtatra.Core.Configuration;
 
 namespace Ixtatra.App.Localization;
 
-public static class Strings
+public static partial class Strings
 {
     private static readonly ResourceManager Mgr =
         new("Ixtatra.App.Resources.Strings", typeof(Strings).Assembly);
@@ -14,6 +14,9 @@ public static class Strings
 
     public static string Format(string key, params object[] args) =>
         string.Format(CultureInfo.CurrentUICulture, Get(key), args);
+
+    /// <summary>Looks up the key like <see cref="Get"/>; the id of the generated accessors is not used.</summary>
+    private static string L(int id, string key) => Get(key);
 
     /// <summary>
     /// Resolves a configured <see cref="LanguageSetting"/> to a concrete culture.

@@ -50,7 +50,7 @@ public sealed class AvaloniaConflictPrompt : IConflictPrompt
         {
             // No owner window (e.g. headless / not yet shown) — fall back to
             // keeping the destination, which is the non-destructive choice.
-            return ConflictDecision.UseDestination;
+            return ConflictDecision.UseTarget;
         }
 
         var result = await Dispatcher.UIThread.InvokeAsync(

@@ -24,8 +24,8 @@ public static class DiffActions
             diffKind == DiffKind.SourceOnly ? DiffAction.CopyToTarget : DiffAction.UpdateTarget,
         FileOperationKind.RestoreToSource => DiffAction.RestoreToSource,
         FileOperationKind.Delete => DiffAction.Delete,
-        FileOperationKind.Recycle => DiffAction.Recycle,
-        FileOperationKind.Conflict => DiffAction.Conflict,
+        FileOperationKind.RecycleBin => DiffAction.Recycle,
+        FileOperationKind.AskUser => DiffAction.Conflict,
         _ => diffKind == DiffKind.Identical ? DiffAction.Unchanged : DiffAction.Skipped,
     };
 
@@ -34,7 +34,7 @@ public static class DiffActions
     {
         DiffKind.SourceOnly => DiffAction.CopyToTarget,
         DiffKind.Identical => DiffAction.Unchanged,
-        DiffKind.TargetOnly => DiffAction.Delete,
+        DiffKind.TargetMissingFromSource => DiffAction.Delete,
         _ => DiffAction.UpdateTarget,
     };
 

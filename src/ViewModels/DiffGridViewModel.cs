@@ -223,10 +223,10 @@ public sealed partial class DiffGridViewModel : ViewModelBase
     public bool HasActiveFilter =>
         SelectedActionFilter.Kind != DiffActionFilter.All
         || !string.IsNullOrEmpty(PathFilter)
-        || SelectedSourceSizeOp.Kind != NumberFilterOp.None
-        || SelectedTargetSizeOp.Kind != NumberFilterOp.None
-        || SelectedSourceDateOp.Kind != NumberFilterOp.None
-        || SelectedTargetDateOp.Kind != NumberFilterOp.None;
+        || SelectedSourceSizeOp.Kind != NumberFilterOp.Any
+        || SelectedTargetSizeOp.Kind != NumberFilterOp.Any
+        || SelectedSourceDateOp.Kind != NumberFilterOp.Any
+        || SelectedTargetDateOp.Kind != NumberFilterOp.Any;
 
     // Mirrors Passes()'s blank-threshold short-circuits, so a help error never lights
     // up while the filter is effectively inert—the two must agree on what the filter is
@@ -239,7 +239,7 @@ public sealed partial class DiffGridViewModel : ViewModelBase
         || IsBadNumber(SelectedTargetDateOp, TargetDateFilter, _targetDateThreshold);
 
     private static bool IsBadNumber<T>(NumberFilterOpOption op, string text, T? parsed) where T : struct =>
-        op.Kind != NumberFilterOp.None && !string.IsNullOrWhiteSpace(text) && parsed is null;
+        op.Kind != NumberFilterOp.Any && !string.IsNullOrWhiteSpace(text) && parsed is null;
 
     public IRelayCommand ClearFiltersCommand { get; }
     public IRelayCommand<object?> SetActionFilterCommand { get; }

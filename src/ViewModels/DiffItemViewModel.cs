@@ -57,7 +57,7 @@ public sealed partial class DiffItemViewModel : ObservableObject
     public IBrush ActionBrush { get; }
     public int ActionSortOrder { get; }
     public bool IsRemoval { get; }
-    public bool IsRunning => RunState == FileRunState.Running;
+    public bool IsRunning => RunState == FileRunState.InProgress;
 
     /// <summary>The state glyph cell (myfr.md G.14); empty column while the item is idle.</summary>
     public string StateGlyph => RunStates.Info(RunState).Glyph;
@@ -71,9 +71,9 @@ public sealed partial class DiffItemViewModel : ObservableObject
     /// <summary>Future-phase intents are muted while a run is live; done/failed mark completion.</summary>
     public double RowOpacity => RunState switch
     {
-        FileRunState.Done or FileRunState.Skipped => 0.5,
+        FileRunState.Completed or FileRunState.Skipped => 0.5,
         FileRunState.Failed => 1.0,
-        _ => Action is DiffAction.DeleteFromTarget or DiffAction.RecycleFromTarget or DiffAction.DeleteFromSource
+        _ => IsRemoval
             ? 0.55
             : 1.0,
     };

@@ -30,7 +30,7 @@ public sealed class FailureItemViewModel
         FileOperationKind.Encrypt => Strings.Get("FailureOp_Encrypt"),
         FileOperationKind.Skip => Strings.Get("FailureOp_Skip"),
         FileOperationKind.AskUser => Strings.Get("FailureOp_AskUser"),
-        FileOperationKind.Restore => Strings.Get("FailureOp_Restore"),
+        FileOperationKind.RestoreToSource => Strings.Get("FailureOp_Restore"),
         FileOperationKind.Delete => Strings.Get("FailureOp_Delete"),
         FileOperationKind.RecycleBin => Strings.Get("FailureOp_Recycle"),
         _ => kind.ToString(),

@@ -31,7 +31,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
     private readonly SingleArchiveRunner _archiveRunner = new(new FileSystemScanner());
     private readonly JobsStore _jobsStore = new(JobsPath);
     private readonly AppSettingsStore _appSettingsStore = new(AppSettingsPath);
-    private AppSettings _appSettings = new(VaultKind.Auto, LanguageSetting.Auto, false, null);
+    private Ixtatra.Core.Configuration.AppSettings _appSettings = new(VaultKind.Auto, LanguageSetting.Auto, false, null);
     private readonly List<TargetEditorViewModel> _subscribedTargets = [];
 
     public ObservableCollection<JobEditorViewModel> Jobs { get; } = [];
@@ -61,7 +61,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
         new(VaultKind.Dpapi,
             Strings.Get("Vault_Dpapi_Label"),
             Strings.Get("Vault_Dpapi_Description")),
-        new(VaultKind.MasterAes,
+        new(VaultKind.MasterPassword,
             Strings.Get("Vault_MasterPw_Label"),
             Strings.Get("Vault_MasterPw_Description")),
         new(VaultKind.InMemoryOnly,
@@ -74,10 +74,10 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
         new(LanguageSetting.Auto,
             Strings.Get("Lang_Auto_Label"),
             Strings.Get("Lang_Auto_Description")),
-        new(LanguageSetting.De,
+        new(LanguageSetting.German,
             Strings.Get("Lang_De_Label"),
             Strings.Get("Lang_De_Description")),
-        new(LanguageSetting.En,
+        new(LanguageSetting.English,
             Strings.Get("Lang_En_Label"),
             Strings.Get("Lang_En_Description"))
     ];
@@ -112,7 +112,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
                                            () => IsSimulateRunning || (!IsBusy && CanRunJob()));
         ForcePhysicalScanCommand = new RelayCommand(() => RunOrCancel(IsSimulateRunning, () => SimulateAsync(true, null)),
                                                     () => IsSimulateRunning || (!IsBusy && CanRunJob()));
-        RepairTargetCommand = new RelayCommand<object?>(t => _ = RepairTargetAsync(t as TargetDiffViewModel),
+        RepairTargetCommand = new RelayCommand<object?>(RunSimulate,
                                                        _ => IsSimulateRunning || (!IsBusy && CanRunJob()));
         RunBackupCommand = new RelayCommand(() => RunOrCancel(IsBackupRunning, RunBackupAsync),
                                             () => IsBackupRunning || (!IsBusy && CanRunJob()));
@@ -125,7 +125,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
         CleanupCommand = new RelayCommand(() => RunOrCancel(IsCleanupRunning, CleanupAsync),
                                           () => IsCleanupRunning || (!IsBusy && SelectedJob is not null));
         ChangeMasterPasswordCommand = new AsyncRelayCommand(ChangeMasterPasswordAsync,
-                                                            () => ResolveVaultKind(VaultKindSetting) == VaultKind.MasterAes);
+                                                            () => ResolveVaultKind(VaultKindSetting) == VaultKind.MasterPassword);
 
         ToggleSidebarCommand = new RelayCommand(() => IsSidebarCollapsed = !IsSidebarCollapsed);
         ToggleSimulatePaneCommand = new RelayCommand(() => IsSimulatePaneCollapsed = !IsSimulatePaneCollapsed);
@@ -144,7 +144,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
         ShowWhatsNewCommand = new AsyncRelayCommand(async () =>
         {
             if (_ownerWindow is not null)
-                await WhatsNewWindow.ShowAsync(_ownerWindow, version: null);
+                await WhatsNewWindow.ShowAsync(_ownerWindow);
         });
         ClearLogCommand = new RelayCommand(() => LogLines.Clear(), () => LogLines.Count > 0);
         LogLines.CollectionChanged += (_, _) => ClearLogCommand.NotifyCanExecuteChanged();
@@ -159,7 +159,14 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
         ExcludeParentFolderCommand = new RelayCommand<DiffItemViewModel?>(r => AddExclusionFromRow(r, ExclusionScope.Parent));
         ExcludePatternCommand = new RelayCommand<DiffItemViewModel?>(r => AddExclusionFromRow(r, ExclusionScope.Pattern));
         OpenExclusionEditorCommand = new AsyncRelayCommand(OpenExclusionEditorAsync, () => SelectedJob is not null && !IsBusy);
-        _ = TryAutoLoadJobsAsync();
+    }
+
+    /// <summary>Called once the main window has loaded (owner set): loads settings and jobs,
+    /// so a master-password vault can be asked for, then runs the What's New check.</summary>
+    public async Task InitializeAsync()
+    {
+        await TryAutoLoadJobsAsync();
+        await CheckWhatsNewOnStartupAsync();
     }
 
     /// <summary>Wires the owner <see cref="Window"/> for dialogs.</summary>
@@ -356,8 +363,10 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
     {
         if (SelectedJob is null || SelectedTarget is null) return;
         var index = SelectedJob.Targets.IndexOf(SelectedTarget);
-        SelectedJob.Targets.Remove(SelectedTarget);
+        var removed = SelectedTarget;
+        SelectedJob.Targets.Remove(removed);
         SelectedTarget = index < SelectedJob.Targets.Count ? SelectedJob.Targets[index] : SelectedJob.Targets.LastOrDefault();
+        if (RestoreFromTarget == removed) RestoreFromTarget = SelectedJob.Targets.FirstOrDefault();
         MarkDirty();
     }
 
@@ -425,8 +434,9 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
             if (Jobs.Count > 0)
                 Log(Strings.Format("Log_JobsLoadedFormat", Jobs.Count));
         }
-        catch
+        catch (Exception ex)
         {
+            Log(Strings.Get("Log_ErrorPrefix") + ex.Message);
         }
     }
 }

@@ -13,6 +13,7 @@ using Ixtatra.Core.Scanning;
 using Ixtatra.Core.Storage;
 using Ixtatra.Core.Conflicts;
 using Ixtatra.Core.Filtering;
+using Ixtatra.Core.History;
 using Ixtatra.Core.Secrets;
 using Ixtatra.Infrastructure.Configuration;
 using Ixtatra.Infrastructure.Detection;
@@ -81,7 +82,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
                 _vault = SecretStoreFactory.CreateDpapiOrMemory(DpapiVaultPath);
                 return;
 
-            case VaultKind.Memory:
+            case VaultKind.InMemoryOnly:
                 _vault = new MemorySecretStore();
                 return;
 
@@ -95,7 +96,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
 
                 if (File.Exists(MasterVaultPath))
                 {
-                    var mpw = await Views.PasswordPromptWindow.ShowUnlockAsync(_ownerWindow, error: null);
+                    var mpw = await Views.PasswordPromptWindow.ShowUnlockAsync(_ownerWindow);
                     if (mpw is null) { _vaultUnlockAttempted = true; return; }
 
                     try
@@ -178,7 +179,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
     }
 
     private static string DescribeCompression(CompressionSettings c) =>
-        c.Algorithm == CompressionAlgorithm.None ? "Store" : $"{c.Algorithm} {c.EffectiveLevel}";
+        c.Algorithm == CompressionAlgorithm.Store ? "Store" : $"{c.Algorithm} {c.EffectiveLevel}";
 
     private static void EnsureTargetReady(TargetSpec spec)
     {
@@ -224,7 +225,6 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
 
         var job = SelectedJob!;
         var profile = job.ToProfile();
-        var filter = BuildFilter(profile);
         _ = Status.ReloadAsync();
         IsBusy = true; CurrentRunKind = RunKind.Simulate;
         StatusText = Localization.Strings.Get("StatusBar_Simulating");
@@ -260,19 +260,13 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
                 var capturedTargetIndex = i + 1;
                 var capturedTargetCount = job.Targets.Count;
                 var diffProgress = new DispatcherProgress<DiffProgress>(p => DiffScanStatus = FormatDiffProgress(p, capturedTargetIndex, capturedTargetCount));
-                DiffResult diff;
+                var diff = await Task.Run(() => ComputeTargetDiffAsync(profile, spec, pwd, diffProgress, token, isThisTargetPhysicalScan), token);
 
-                if (t.IsSingleArchive)
-                    diff = await Task.Run(() => _archiveRunner.ComputeDiffAsync(
-                        profile.Sources[0], spec.Path, pwd, profile.Comparison, token, diffProgress, filter), token);
-                else
+                if (!t.IsSingleArchive)
                 {
-                    var targetSource = _factory.CreateTargetSource(spec.Path, spec.Encryption, pwd);
                     var manifestHint = isThisTargetPhysicalScan
                         ? null
-                        : await TryLoadManifestEntriesAsync(spec.Path, isArchive: false, spec.Encryption, pwd, token);
-                    diff = await Task.Run(() => _diffOrch.ComputeAsync(
-                        profile.Sources[0], spec.Path, targetSource, profile.Comparison, token, diffProgress, manifestHint, filter), token);
+                        : await TryLoadManifestEntriesAsync(spec.Path, false, spec.Encryption, pwd, token);
 
                     if (!isThisTargetPhysicalScan && manifestHint?.Count > 0)
                     {
@@ -300,10 +294,9 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
                     // Warning 2: Abgebrochener oder fehlgeschlagener letzter Lauf
                     if (!HasManifestWarning)
                     {
-                        var lastRun = Status.History.LatestRun;
-                        if (lastRun is not null &&
-                            (lastRun.StatusDisplay.Contains("Abgebrochen", StringComparison.OrdinalIgnoreCase) ||
-                             lastRun.StatusDisplay.Contains("Fehlgeschlagen", StringComparison.OrdinalIgnoreCase)))
+                        var history = await new RunHistoryStore(TargetMetadataPaths.RunHistoryPath(spec.Path, false)).LoadAsync(token);
+                        var lastRun = history.Count > 0 ? new RunHistoryEntryViewModel(history[^1]) : null;
+                        if (lastRun?.Record.Status is RunStatus.Cancelled or RunStatus.Failed)
                         {
                             HasManifestWarning = true;
                             ManifestWarning = $"Ziel '{spec.Path}': Der letzte Sicherungslauf war unvollständig ({lastRun.StatusDisplay}). Eine Manifest-Reparatur wird empfohlen.";
@@ -312,16 +305,17 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
 
                     if (isThisTargetPhysicalScan)
                     {
+                        // Only files the scan found on the target keep their prior entries.
                         var copiedSet = diff.Items
-                            .Where(it => it.Source is not null)
+                            .Where(it => it.Source is not null && it.Target is not null)
                             .Select(it => it.RelativePath)
                             .ToHashSet(StringComparer.OrdinalIgnoreCase);
                         var buildId = Guid.NewGuid().ToString("N");
                         var compressionForSpec = profile.CompressionFor(spec);
                         await PersistManifestAsync(
-                            spec.Path, isArchive: false, spec.Encryption, pwd,
-                            existingManifest: null, copiedSet, buildId, token, diff, compressionForSpec);
-                        var totalProcessed = diff.Items.Count(it => it.Kind == DiffKind.Processed);
+                            spec.Path, false, spec.Encryption, pwd,
+                            null, copiedSet, buildId, token, diff, compressionForSpec);
+                        var totalProcessed = diff.Items.Count(it => it.Target is not null);
                         Log(Localization.Strings.Format("Log_ManifestRepairedFormat", spec.Path, totalProcessed));
                     }
                 }

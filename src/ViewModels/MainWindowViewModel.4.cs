@@ -13,10 +13,7 @@ using Ixtatra.Core.Manifest;
 using Ixtatra.Core.Resilience;
 using Ixtatra.Core.Scanning;
 using Ixtatra.Core.Storage;
-using Ixtatra.Infrastructure.Backup;
-using Ixtatra.Infrastructure.Crypto;
 using Ixtatra.Infrastructure.Detection;
-using Ixtatra.Infrastructure.Local;
 using Ixtatra.Infrastructure.Manifest;
 using Ixtatra.Infrastructure.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -42,7 +39,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
             ExclusionScope.File   => (ExclusionKind.Path,    row.RelativePath),
             ExclusionScope.Folder => (ExclusionKind.Path,    row.HasFolder ? row.FolderPath : null),
             ExclusionScope.Parent => (ExclusionKind.Path,    row.ParentFolderPath),
-            ExclusionScope.Pattern=> (ExclusionKind.Pattern, row.ExtensionGlob),
+            ExclusionScope.Pattern=> (ExclusionKind.GlobPattern, row.ExtensionGlob),
             _                     => (ExclusionKind.Path,    null),
         };
         if (string.IsNullOrEmpty(pattern)) return;   // Selected column has nothing to add
@@ -64,7 +61,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
     private void RefreshExclusions()
     {
         InvalidateSimulationCache();
-        if (!IsBusy && CanRunJob()) _ = SimulateAsync(saveTargetPasswordsOnSuccess: false);
+        if (!IsBusy && CanRunJob()) _ = SimulateAsync();
     }
 
     /// <summary>All relative paths currently in the diff (all target grids combined).</summary>
@@ -116,7 +113,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
     private static RunStatus DeriveRunStatus(RunReport report)
     {
         if (report.Failures.Count == 0) return RunStatus.Success;
-        if (report.Copied + report.Restored > 0) return RunStatus.PartialSuccess;
+        if (report.Copied + report.Restored > 0) return RunStatus.PartialFailure;
         return RunStatus.Failed;
     }
 
@@ -134,12 +131,12 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
         var stats = new RunStats(
             Considered:     report.Total,
             Copied:         report.Copied,
-            Skipped:        report.Skipped,
-            Failed:         report.Failures.Count,
+            SkippedFiles:   report.Skipped,
+            FailedFiles:    report.Failures.Count,
             Restored:       report.Restored,
             TotalBytes:     report.TotalBytes,
             ProcessedBytes: report.ProcessedBytes,
-            ThroughputMbps: Math.Round(throughputMbps, 2));
+            ThroughputMBps: Math.Round(throughputMbps, 2));
 
         // Cap stored failure messages to keep history lines reasonable.
         var failures = report.Failures
@@ -148,10 +145,10 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
             .ToArray();
 
         return new RunRecord(
-            Id:           RunRecord.NewId(report.StartedUtc == default ? DateTime.UtcNow : report.StartedUtc),
+            RunId:        RunRecord.NewId(report.StartedUtc == default ? DateTime.UtcNow : report.StartedUtc),
             StartedUtc:   report.StartedUtc == default ? DateTime.UtcNow.AddMilliseconds(-elapsedMs) : report.StartedUtc,
             FinishedUtc:  report.FinishedUtc == default ? DateTime.UtcNow : report.FinishedUtc,
-            ElapsedMs:    elapsedMs,
+            DurationMs:   elapsedMs,
             Status:       statusOverride ?? DeriveRunStatus(report),
             Mode:         mode,
             Stats:        stats,
@@ -221,7 +218,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
             // run didn't write; the source metadata stands in, without a hash.
             if (diff is not null && !isSingleArchive)
                 foreach (var item in diff.Items)
-                    if (item.Kind == DiffKind.SourceNewer && item.Target is not null && item.Source is not null
+                    if (item.Kind == DiffKind.Identical && item.Target is not null && item.Source is not null
                         && !merged.ContainsKey(item.RelativePath))
                     {
                         merged[item.RelativePath] = new ManifestEntry(
@@ -259,7 +256,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
             var entries = merged.Values.OrderBy(e => e.RelativePath, StringComparer.OrdinalIgnoreCase).ToArray();
             var manifest = new TargetManifest(
                 2, DateTime.UtcNow, runId, encryption.Mode, encryption.FileExtension, encryption.AesKeySize,
-                HashAlgorithmKind.XxHash3, entries);
+                HashAlgorithmKind.Xxhash3_128, entries);
             await store.SaveAsync(manifest, ct).ConfigureAwait(false);
         }
         catch
@@ -280,11 +277,10 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
             return;
         }
 
-        var job = SelectedJob;
+        var job = SelectedJob!;
         var profile = job.ToProfile();
-        var filter = BuildFilter(profile);
 
-        Status.ReloadAsync();
+        _ = Status.ReloadAsync();
         IsBusy = true;
         StatusText = job.Targets.Count > 1
             ? Strings.Format("StatusBar_BackupRunningParallelFormat", job.Targets.Count)
@@ -308,7 +304,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
             }
             else
             {
-                gridForTarget[t.Id] = new TargetDiffViewModel();
+                gridForTarget[t.Id] = new TargetDiffViewModel { TargetId = t.Id };
             }
         }
         TargetDiffs.Clear();
@@ -328,20 +324,20 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
         _cts = new CancellationTokenSource();
         var token = _cts.Token;
 
-        int totalCopied = 0, totalSkipped = 0, totalRestored = 0, totalDeleted = 0, totalFailures = 0;
-        // Per-target latest progress; sum drives the overall bar so N parallel
+        // Per-target latest progress; the sum drives the overall bar so N parallel
         // targets don't race/overwrite each other's progress display.
-        var perTargetProgress = new System.Collections.Concurrent.ConcurrentDictionary<int, RunProgress>();
-        var uiProgress = new DispatcherProgress<RunProgress>(UpdateProgress);
+        _targetProgress.Clear();
+        _runProgress = new DispatcherProgress<RunProgress>(UpdateProgress);
+        _runTargetCount = job.Targets.Count;
         // Serialize per-target prompts so parallel targets don't stack dialogs/banners.
         var promptGate = new SemaphoreSlim(1, 1);
 
         // Diffs computed for the delete prompt, reused by the per-target runs.
-        var preComputedDiffs = new System.Collections.Concurrent.ConcurrentDictionary<Guid, Ixtatra.Core.Scanning.DiffResult>();
+        var preComputedDiffs = new System.Collections.Concurrent.ConcurrentDictionary<Guid, DiffResult>();
 
-        // OnlyOnTarget = Prompt: all paths are batched into ONE dialog per run
+        // OnlyOnTarget = Remove: all paths are batched into ONE dialog per run
         // (never per file). Cancel aborts the WHOLE backup (not just this target).
-        if (profile.OnlyOnTarget == OnlyOnTargetPolicy.Prompt && _ownerWindow is not null)
+        if (profile.OnlyOnTarget == OnlyOnTargetPolicy.Remove && _ownerWindow is not null)
         {
             try
             {
@@ -357,23 +353,9 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
                     DiffResult? diff = TryGetCachedDiff(t.Id, out var simAge);
                     if (diff is null)
                     {
-                        // Seed the scan with the target's prior manifest.
-                        var hint = await TryLoadManifestEntriesAsync(spec.Path, false, spec.Encryption, pwd, token);
-                        var targetSource = _factory.CreateTargetSource(spec.Path, spec.Encryption, pwd);
-                        diff = await Task.Run(async () =>
-                        {
-                            DiffScanStatus = Strings.Format("DiffProgress_Scanning",
-                                Path.GetFileName(spec.Path), 0, 0);
-                            return await DiffEngine.ScanAsync(
-                                job.SourceDirectory,
-                                targetSource,
-                                filter,
-                                new DispatcherProgress<DiffProgress>(f => DiffScanStatus = Strings.Format("DiffProgress_ScanningFormat",
-                                    $"[{Path.GetFileName(spec.Path)}]", f.SourceScanned, f.TargetScanned)),
-                                token,
-                                CollisionRename.Similar,
-                                hint).ConfigureAwait(false);
-                        }, token);
+                        var diffProgress = new DispatcherProgress<DiffProgress>(f => DiffScanStatus = Strings.Format("DiffProgress_ScanningFormat",
+                            $"[{Path.GetFileName(spec.Path)}]", f.SourceScanned, f.TargetScanned));
+                        diff = await Task.Run(() => ComputeTargetDiffAsync(profile, spec, pwd, diffProgress, token), token);
                     }
                     else
                     {
@@ -381,202 +363,53 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
                             FormatDuration(simAge)));
                     }
                     // The per-target backup below reuses this diff.
-                    preComputedDiffs[t.Id] = diff!;
+                    preComputedDiffs[t.Id] = diff;
 
-                    foreach (var d in diff!.Items)
+                    foreach (var d in diff.Items)
                         if (d.Kind == DiffKind.TargetMissingFromSource)
                         {
                             total++;
                             if (samples.Count < 50) samples.Add($"[{Path.GetFileName(spec.Path)}] {d.RelativePath}");
                         }
-                    // A target with the recycle bin off deletes for good.
-                    if (!t.RecycleBinEnabled) anyHardDelete = true;
+                    // A target without a usable recycle bin deletes for good.
+                    if (!(t.RecycleBinEnabled && t.RecycleBinAvailable)) anyHardDelete = true;
                 }
-                if (total > 0 && !await DeleteConfirmDialog.ShowAsync(_ownerWindow, samples, total, useTrash: !anyHardDelete))
+                if (total > 0 && !await DeleteConfirmDialog.ShowAsync(_ownerWindow, samples, total, recycleMode: !anyHardDelete))
                 {
                     StatusText = Strings.Get("StatusBar_Cancelled");
                     IsBusy = false; _cts?.Dispose(); _cts = null; promptGate.Dispose();
                     // Prompt cancelled — no backup ran, so don't record one (and never
                     // leave the modal "elapsed"/ETA counter ticking after it closes).
-                    _runStartedAt = null; EtaLabel = ""; CurrentRunKind = RunKind.None;
+                    _runStartedAt = null; EtaLabel = ""; DiffScanStatus = ""; CurrentRunKind = RunKind.None;
                     return; // user chose Cancel — abort the ENTIRE backup
                 }
             }
             catch (OperationCanceledException) { }
         }
 
+        var run = new TargetRunContext
+        {
+            Job = job,
+            Profile = profile,
+            GridForTarget = gridForTarget,
+            ReusedGrid = reusedGrid,
+            PreComputedDiffs = preComputedDiffs,
+            PromptGate = promptGate,
+        };
+
         try
         {
             await Parallel.ForEachAsync(
                 Enumerable.Range(0, job.Targets.Count),
                 new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, job.Targets.Count), CancellationToken = token },
-                async (i, ct) =>
-                {
-                    var target = job.Targets[i];
-                    var grid = gridForTarget[target.Id];
-                    // A grid reused from the latest Simulate is reset so re-running
-                    // Backup doesn't pile a second snapshot onto the Result set.
-                    // A fresh blank grid already starts clean.
-                    if (reusedGrid.Contains(target.Id)) grid.ResetResults();
-                    var spec = target.ToTargetSpec();
-                    string? pwd = target.NeedsPassword ? target.Password : null;
-                    IFileSink sink;
-                    if (target.IsSingleArchive)
-                    {
-                        // Single compressed file target — bypass the mirror coordinator.
-                        var p = new Progress<RunProgress>(updated =>
-                        {
-                            if (updated.Failures.Count > 0 || updated.TotalBytes > 0 || updated.Total > 0)
-                                perTargetProgress[i] = updated;
-                            if (updated.LastProcessedPath is not null)
-                            {
-                                // Grid cell = OUTER archive file (Copied/Failed/…), not inner entries.
-                                if (updated.LastProcessedOk)
-                                {
-                                    grid.SetResultPath(updated.LastProcessedPath,
-                                        updated.LastCopiedInArchive ? DiffResultStatus.Copied : DiffResultStatus.Skipped);
-                                }
-                                else
-                                {
-                                    grid.SetResultPath(updated.LastProcessedPath, DiffResultStatus.Failed,
-                                        updated.LastProcessedMessage);
-                                }
-                            }
-                            uiProgress.Report(RunProgress.Sum(perTargetProgress.Values));
-                        });
-                        var report = await _archiveRunner.BackupAsync(job.SourceDirectory, spec, filter, pwd, uiProgress: p, ct);
-                        Interlocked.Add(ref totalCopied, report.Copied);
-                        Interlocked.Add(ref totalSkipped, report.Skipped);
-                        Interlocked.Add(ref totalFailures, report.Failures.Count);
-                        foreach (var f in report.Failures) Failures.Add(new FailureItemViewModel(f));
-                        var whyArchive = report.Copied > 0 && report.Skipped == 0
-                            ? Strings.Format("BackupCopiedReasonFormat", Strings.Get("Reason_BackupNew"))
-                            : report.Skipped > 0
-                                ? Strings.Format("BackupUpdatedReasonFormat", Strings.Get("Reason_BackupUpdate"))
-                                : "";
-                        signalSink(grid, $"[{spec.Path}] " +
-                            Strings.Format("Log_BackupTargetDoneFormat", report.Copied, report.Skipped, report.Failures.Count, whyArchive));
-                    }
-                    else
-                    {
-                        var source = _factory.CreateSource(job.SourceDirectory);
-                        var tunedSink = _factory.CreateTargetSink(spec.Path, spec.Encryption, pwd, spec.Tuning.BufferSizeBytes);
-                        sink = tunedSink;
-                        // Per-target prompt gate: only one parallel target ever opens
-                        // a confirmation dialog at a time.
-                        string? pendingPath = null;
-                        bool pendingGranted = false;
-                        var policy = profile.ToPolicy(async (conflictTarget, conflictSource, promptCt) =>
-                        {
-                            await promptGate.WaitAsync(promptCt);
-                            try
-                            {
-                                var existingPolicy = profile.ConflictFileExists;
-                                if (pendingPath != conflictTarget.RelativePath)
-                                {
-                                    pendingPath = conflictTarget.RelativePath;
-                                    pendingGranted = false;
-                                    signalSink(grid,
-                                        Strings.Format("DiffTab_PromptWaiting", conflictTarget.RelativePath));
-                                    bool granted;
-                                    if (existingPolicy == ConflictFileExistsPolicy.Overwrite)
-                                    {
-                                        granted = true;
-                                    }
-                                    else
-                                    {
-                                        switch (existingPolicy)
-                                        {
-                                            case ConflictFileExistsPolicy.KeepBoth:
-                                                var keepBoth = await ConflictBothSuffixDialog.ShowAsync(_ownerWindow, conflictTarget.RelativePath, _appSettings.ConflictBothSuffix);
-                                                if (keepBoth is not null)
-                                                {
-                                                    _appSettings = _appSettings with { ConflictBothSuffix = keepBoth };
-                                                    await SaveAppSettingsAsync();
-                                                }
-                                                granted = keepBoth is not null;
-                                                break;
-                                            default:
-                                                granted = await BackupConflictDialog.ShowAsync(_ownerWindow, conflictTarget.RelativePath, _appSettings.DefaultConflictPolicy);
-                                                break;
-                                        }
-                                    }
-                                    pendingGranted = granted;
-                                    signalSink(grid, conflictTarget.RelativePath);
-                                }
-                                return pendingGranted
-                                    ? InspectionVerdict.Keep
-                                    : InspectionVerdict.Skip;
-                            }
-                            finally { promptGate.Release(); }
-                        });
-
-                        object gate = new();
-                        var p = new Progress<RunProgress>(updated => {
-                            lock (gate)
-                            {
-                                perTargetProgress[i] = updated;
-                                if (updated.LastProcessedPath is not null)
-                                {
-                                    if (updated.LastProcessedOk)
-                                    {
-                                        var st = updated.LastCopiedInArchive ? DiffResultStatus.Copied : DiffResultStatus.Skipped;
-                                        grid.SetResultPath(updated.LastProcessedPath, st);
-                                    }
-                                    else
-                                        grid.SetResultPath(updated.LastProcessedPath, DiffResultStatus.Failed,
-                                            updated.LastProcessedMessage);
-                                }
-                                uiProgress.Report(RunProgress.Sum(perTargetProgress.Values));
-                            } });
-
-                        DiffResult? policyDecisionOverride = preComputedDiffs.TryGetValue(target.Id, out var pre) ? pre : null;
-
-                        var report = await _factory.RunBackupFor(
-                            job.SourceDirectory,
-                            spec,
-                            filter,
-                            profile.Comparison,
-                            policy,
-                            p,
-                            pwd,
-                            ct,
-                            profile.OnlyOnTarget == OnlyOnTargetPolicy.Prompt ? PreserveTargetFile.Always : PreserveTargetFile.ForWarn,
-                            DeleteMode.UseTrashSetting,
-                            collisionRename: profile.CollisionRename,
-                            precomputedDiff: policyDecisionOverride);
-
-                        Interlocked.Add(ref totalCopied, report.Copied);
-                        Interlocked.Add(ref totalSkipped, report.Skipped);
-                        Interlocked.Add(ref totalRestored, report.Restored);
-                        Interlocked.Add(ref totalDeleted, report.Deleted);
-                        Interlocked.Add(ref totalFailures, report.Failures.Count);
-                        foreach (var f in report.Failures) Failures.Add(new FailureItemViewModel(f));
-                        // Why this target landed in the backup.
-                        var whyCopied = report.Copied > 0 && report.Skipped == 0
-                            ? Strings.Format("BackupCopiedReasonFormat",
-                                profile.ConflictFileExists == ConflictFileExistsPolicy.Overwrite
-                                    ? Strings.Get("Reason_BackupNew") + " " + Strings.Get("Reason_BackupUpdate")
-                                    : Strings.Get("Reason_BackupNew"))
-                            : report.Skipped > 0 || report.Deleted > 0 ? Strings.Format("BackupUpdatedReasonFormat",
-                                Strings.Get("Reason_BackupUpdate"))
-                            : "";
-                        signalSink(grid, $"[{spec.Path}] " +
-                            Strings.Format("Log_BackupTargetDoneFormatExt", report.Copied, report.Restored, report.Deleted, report.Skipped, report.Failures.Count, whyCopied));
-                    }
-                }).ConfigureAwait(true);
-
-            void signalSink(TargetDiffViewModel sink, string relativePath)
-            {
-                sink.SetResult(relativePath, DiffResultStatus.Copied);
-            }
+                async (i, ct) => await RunTargetAsync(run, i, ct).ConfigureAwait(false)).ConfigureAwait(true);
 
             DiffScanStatus = "";
             await SaveAllRememberedPasswordsAsync();
-            StatusText = Strings.Format("StatusBar_BackupDoneFormatExt", totalCopied, totalRestored, totalDeleted, totalSkipped, totalFailures);
-            LastBackupSummary = BuildRunSummary(totalCopied, totalSkipped, totalRestored, totalFailures);
+            StatusText = Strings.Format("StatusBar_BackupDoneFormatExt", run.TotalCopied, run.TotalRestored, run.TotalDeleted, run.TotalSkipped, run.TotalFailures);
+            LastBackupSummary = BuildRunSummary((int)run.TotalCopied, (int)run.TotalSkipped, (int)run.TotalRestored, (int)run.TotalFailures);
             Log(StatusText);
-            Status.ReloadAsync();
+            _ = Status.ReloadAsync();
         }
         catch (OperationCanceledException)
         {
@@ -598,8 +431,10 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
             _cts?.Dispose();
             _cts = null;
             promptGate.Dispose();
+            _runProgress = null;
             _runStartedAt = null;
             EtaLabel = "";
+            DiffScanStatus = "";
             CurrentRunKind = RunKind.None;
         }
     }
@@ -624,7 +459,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
             return;
         }
 
-        Status.ReloadAsync();
+        _ = Status.ReloadAsync();
         IsBusy = true;
         StatusText = Strings.Get("StatusBar_RestoreRunning");
         CurrentRunKind = RunKind.Restore;
@@ -701,7 +536,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
             LastRestoreSummary = BuildRunSummary(0, 0, report.Restored, report.Failures.Count);
             Log(StatusText);
             await PersistRunRecordAsync(spec.Path, selectedTarget.IsSingleArchive, BuildRunRecord(report, RunMode.Restore), CancellationToken.None);
-            Status.ReloadAsync();
+            _ = Status.ReloadAsync();
         }
         catch (OperationCanceledException)
         {

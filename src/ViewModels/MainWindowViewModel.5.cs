@@ -8,50 +8,12 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Ixtatra.App.Localization;
 using Ixtatra.Core.Configuration;
-using Ixtatra.Core.Diff;
-using Ixtatra.Core.Identity;
-using Ixtatra.Core.Storage;
-using Ixtatra.Infrastructure.Coordination;
-using Ixtatra.Infrastructure.Crypto;
-using Ixtatra.Infrastructure.Diagnostics;
-using Ixtatra.Infrastructure.Diff;
-using Ixtatra.Infrastructure.Snapshot;
 using Ixtatra.Infrastructure.Storage;
-using Ixtatra.Infrastructure.Tools;
 
 namespace Ixtatra.App.ViewModels;
 
 public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclusionMenu
 {
-    // ---------- Observable state ----------
-
-    [ObservableProperty] private JobEditorViewModel? _selectedJob;
-    [ObservableProperty] private TargetEditorViewModel? _selectedTarget;
-    [ObservableProperty] private TargetEditorViewModel? _restoreFromTarget;
-    [ObservableProperty] private string _restoreToPath;
-    [ObservableProperty] private bool _restoreIncremental;
-    [ObservableProperty] private int _selectedMainTabIndex;
-    [ObservableProperty] private bool _hasManifestWarning;
-    [ObservableProperty] private string _manifestWarning;
-    [ObservableProperty] private string _statusText;
-    [ObservableProperty] private double _progressFraction;
-    [ObservableProperty] private string _progressLabel;
-    [ObservableProperty] private string _etaLabel;
-    [ObservableProperty] private string _currentOperationPath;
-    [ObservableProperty] private RunKind _currentRunKind;
-    [ObservableProperty] private string _lastBackupSummary;
-    [ObservableProperty] private string _lastRestoreSummary;
-    [ObservableProperty] private string _cleanupSummary;
-    [ObservableProperty] private VaultKind _vaultKindSetting;
-    [ObservableProperty] private bool _isBusy;
-    [ObservableProperty] private bool _hasDiff;
-    [ObservableProperty] private string _diffScanStatus;
-    [ObservableProperty] private bool _hasUnsavedChanges;
-    [ObservableProperty] private TargetDiffViewModel? _selectedTargetDiff;
-    [ObservableProperty] private string _simulateError;
-    [ObservableProperty] private string _backupError;
-    [ObservableProperty] private string _reuseHint;
-
     // ---------- Cleanup ----------
     private async Task CleanupAsync()
     {

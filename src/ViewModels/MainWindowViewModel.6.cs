@@ -4,10 +4,8 @@ using Ixtatra.App.Services;
 using Ixtatra.App.Views;
 using Ixtatra.Core.Configuration;
 using Ixtatra.Core.Coordination;
-using Ixtatra.Core.Execution;
 using Ixtatra.Core.Manifest;
 using Ixtatra.Core.Scanning;
-using Ixtatra.Infrastructure;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -15,10 +13,10 @@ namespace Ixtatra.App.ViewModels;
 
 public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclusionMenu
 {
-    private static readonly string JobsPath = AppPaths.JobsPath;
-    private static readonly string DpapiVaultPath = AppPaths.DpapiVaultPath;
-    private static readonly string MasterVaultPath = AppPaths.MasterVaultPath;
-    private static readonly string AppSettingsPath = AppPaths.AppSettingsPath;
+    private static string JobsPath => AppPaths.JobsPath;
+    private static string DpapiVaultPath => AppPaths.DpapiVaultPath;
+    private static string MasterVaultPath => AppPaths.MasterVaultPath;
+    private static string AppSettingsPath => AppPaths.AppSettingsPath;
     private static readonly TimeSpan EtaUpdateInterval = TimeSpan.FromSeconds(2);
     private static readonly TimeSpan SimulationReuseWindow = TimeSpan.FromMinutes(5);
 
@@ -136,6 +134,6 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
             Guid guid => guid,
             _ => (Guid?)null,
         } ?? SelectedTargetDiff?.TargetId ?? SelectedTarget?.Id;
-        RunOrCancel(IsSimulateRunning, () => SimulateAsync(userInitiated: true, clickedId));
+        RunOrCancel(IsSimulateRunning, () => SimulateAsync(true, clickedId));
     }
 }

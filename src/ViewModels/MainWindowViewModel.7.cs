@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -17,6 +18,7 @@ using Ixtatra.Core.Resilience;
 using Ixtatra.Core.Scanning;
 using Ixtatra.Core.Storage;
 using Ixtatra.Infrastructure.Detection;
+using Ixtatra.Infrastructure.Manifest;
 
 namespace Ixtatra.App.ViewModels;
 
@@ -32,11 +34,11 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
     /// </summary>
     private sealed class TargetRunContext
     {
-        public required ConfigurationProfile Job { get; init; }
-        public required ConfigurationProfile Profile { get; init; }
-        public required IReadOnlyDictionary<string, RunGridViewModel> GridForTarget { get; init; }
-        public required IReadOnlySet<string> ReusedGrid { get; init; }
-        public required IReadOnlyDictionary<string, DiffResult> PreComputedDiffs { get; init; }
+        public required JobEditorViewModel Job { get; init; }
+        public required BackupProfile Profile { get; init; }
+        public required IReadOnlyDictionary<Guid, TargetDiffViewModel> GridForTarget { get; init; }
+        public required IReadOnlySet<Guid> ReusedGrid { get; init; }
+        public required IReadOnlyDictionary<Guid, DiffResult> PreComputedDiffs { get; init; }
         public required SemaphoreSlim PromptGate { get; init; }
 
         public long TotalCopied;
@@ -168,7 +170,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
                 {
                     long free = drive.AvailableFreeSpace;
                     long needed = diff.Items
-                        .Where(it => it.Kind is DiffKind.New or DiffKind.Changed or DiffKind.Conflict)
+                        .Where(it => it.Kind is DiffKind.SourceOnly or DiffKind.SourceNewer or DiffKind.Conflict)
                         .Sum(it => it.Source?.Size ?? 0L);
                     if (free < needed + FreeSpaceReserveBytes)
                     {
@@ -202,7 +204,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
         }
 
         Dictionary<string, ConflictDecision>? decisions = null;
-        if (run.Profile.Conflict == ConflictPolicy.Ask)
+        if (run.Profile.Conflict == ConflictPolicy.AlwaysAsk)
         {
             List<DiffItem> conflicts = diff.Items
                 .Where(it => it.Kind is DiffKind.TargetNewer or DiffKind.Conflict)
@@ -311,7 +313,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
             }
         }
 
-        var record = BuildRunRecord(report, RunMode.Backup, null);
+        var record = BuildRunRecord(report, RunMode.Backup, canceled ? RunStatus.Cancelled : null);
         CancellationToken persistToken = canceled ? CancellationToken.None : ct;
         await PersistRunRecordAsync(spec.Path, false, record, persistToken).ConfigureAwait(false);
 
@@ -324,6 +326,81 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
         if (canceled)
         {
             throw new OperationCanceledException(ct);
+        }
+    }
+    // Latest progress per target of the running backup; their sum drives the overall bar.
+    private readonly ConcurrentDictionary<int, RunProgress> _targetProgress = new();
+    private DispatcherProgress<RunProgress>? _runProgress;
+    private int _runTargetCount;
+
+    /// <summary>Thread-safe: records one target's progress and reports the sum of all targets.</summary>
+    private void ReportTargetProgress(int targetIndex, RunProgress progress)
+    {
+        _targetProgress[targetIndex] = progress;
+        _runProgress?.Report(RunProgress.Sum(_targetProgress.Values));
+    }
+
+    private void ReportDiffProgress(int targetIndex, DiffProgress progress) =>
+        DiffScanStatus = FormatDiffProgress(progress, targetIndex + 1, _runTargetCount);
+
+    /// <summary>Adds a failure to the list; with several targets the path names its target.</summary>
+    private void AddFailure(string targetPath, RunFailure failure) =>
+        Failures.Add(new FailureItemViewModel(_runTargetCount > 1
+            ? failure with { RelativePath = $"[{Path.GetFileName(targetPath)}] {failure.RelativePath}" }
+            : failure));
+
+    /// <summary>The diff of the job's source against one target: the archive's listing for a single
+    /// archive, else a scan seeded from the target's manifest (a physical scan when asked for).</summary>
+    private async Task<DiffResult> ComputeTargetDiffAsync(
+        BackupProfile profile, TargetSpec spec, string? pwd, IProgress<DiffProgress>? progress, CancellationToken ct,
+        bool physicalScan = false)
+    {
+        var filter = BuildFilter(profile);
+        if (spec.Encryption.Format.IsSingleArchive)
+            return await _archiveRunner.ComputeDiffAsync(
+                profile.Sources[0], spec.Path, pwd, profile.Comparison, ct, progress, filter).ConfigureAwait(false);
+
+        var manifestHint = physicalScan
+            ? null
+            : await TryLoadManifestEntriesAsync(spec.Path, false, spec.Encryption, pwd, ct).ConfigureAwait(false);
+        var targetSource = _factory.CreateTargetSource(spec.Path, spec.Encryption, pwd);
+        return await _diffOrch.ComputeAsync(
+            profile.Sources[0], spec.Path, targetSource, profile.Comparison, ct, progress, manifestHint, filter).ConfigureAwait(false);
+    }
+
+    /// <summary>Rewrites one single-archive target from the source.</summary>
+    private Task<RunReport> RunArchiveTargetAsync(
+        BackupProfile profile, TargetSpec spec, string? pwd, CompressionSettings compression,
+        IReadOnlyList<ManifestEntry>? manifestHint, IProgress<FileRunEvent> pump, IProgress<RunProgress> progress, CancellationToken ct) =>
+        _archiveRunner.BackupAsync(profile, spec, BuildFilter(profile), pwd, compression, manifestHint, pump, progress, ct);
+
+    /// <summary>Runs one per-file target's plan through the <see cref="BackupCoordinator"/>.</summary>
+    private Task<RunReport> RunPerFileTargetAsync(
+        BackupProfile profile, TargetSpec spec, TargetTuning tuning, DiffResult diff,
+        Dictionary<string, ConflictDecision>? decisions, IFileSink sink, ITargetSource targetSource, IFileSink sourceSink,
+        RetryPolicy retryPolicy, IProgress<FileRunEvent> pump, IProgress<RunProgress> progress,
+        Func<IReadOnlyCollection<ManifestEntry>, Task> onCheckpoint, CancellationToken ct) =>
+        _backupCoord.RunAsync(profile, spec, tuning, diff, decisions, sink, targetSource, sourceSink,
+            retryPolicy, pump, progress, onCheckpoint, ct);
+
+    /// <summary>Saves the manifest with the entries written so far, so an interrupted run keeps them.</summary>
+    private static async Task PersistCheckpointAsync(
+        string targetPath, EncryptionSettings encryption, string? password, IReadOnlyCollection<ManifestEntry> entries, CancellationToken ct)
+    {
+        try
+        {
+            var store = new ManifestStore(targetPath, false, encryption, password);
+            var prior = await store.LoadAsync(ct).ConfigureAwait(false);
+            var merged = new Dictionary<string, ManifestEntry>(StringComparer.OrdinalIgnoreCase);
+            foreach (var e in prior?.Entries ?? []) merged[e.RelativePath] = e;
+            foreach (var e in entries) merged[e.RelativePath] = e;
+            await store.SaveAsync(new TargetManifest(
+                2, DateTime.UtcNow, prior?.RunId ?? "", encryption.Mode, encryption.FileExtension, encryption.AesKeySize,
+                HashAlgorithmKind.Xxhash3_128, merged.Values.OrderBy(e => e.RelativePath, StringComparer.OrdinalIgnoreCase).ToArray()), ct).ConfigureAwait(false);
+        }
+        catch
+        {
+            // A checkpoint is best-effort; the manifest is written in full after the run.
         }
     }
 }

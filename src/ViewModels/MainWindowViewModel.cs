@@ -11,11 +11,9 @@ using Ixtatra.App.Services;
 using Ixtatra.App.Views;
 using Ixtatra.Core;
 using Ixtatra.Core.Configuration;
-using Ixtatra.Core.Runs;
 using Ixtatra.Core.Scanning;
 using Ixtatra.Core.Secrets;
 using Ixtatra.Infrastructure.Configuration;
-using Ixtatra.Infrastructure.Runs;
 using Ixtatra.Infrastructure.Scanning;
 using Ixtatra.Infrastructure.Secrets;
 
@@ -32,7 +30,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
 
     private bool _vaultUnlockAttempted;
 
-    private readonly AvaloniaConflictPrompt _conflictPrompt = new();
+    private readonly AvaloniaConflictPrompt _conflictPrompt;
 
     /// <summary>Owner window for the password prompts.</summary>
     private Window? _ownerWindow;

@@ -86,7 +86,7 @@ public static class OptionDescriptors
 
     public static IReadOnlyList<ComparisonModeOption> ComparisonModes { get; } =
     [
-        new(Core.Configuration.ComparisonMode.Whitelist,
+        new(Core.Configuration.ComparisonMode.SizeAndModifiedTime,
             Localization.Strings.Get("Compare_SizeMtime_Label"),
             Localization.Strings.Get("Compare_SizeMtime_Description")),
         new(Core.Configuration.ComparisonMode.SizeOnly,
@@ -108,7 +108,7 @@ public static class OptionDescriptors
         new(Core.Configuration.ConflictPolicy.AlwaysAsk,
             Localization.Strings.Get("Conflict_AlwaysAsk_Label"),
             Localization.Strings.Get("Conflict_AlwaysAsk_Description")),
-        new(Core.Configuration.ConflictPolicy.Skip,
+        new(Core.Configuration.ConflictPolicy.SkipConflicts,
             Localization.Strings.Get("Conflict_Skip_Label"),
             Localization.Strings.Get("Conflict_Skip_Description")),
     ];
@@ -116,7 +116,7 @@ public static class OptionDescriptors
     public static IReadOnlyList<ExclusionKindOption> ExclusionKinds { get; } =
     [
         new(ExclusionKind.Path, Localization.Strings.Get("Exclusion_Kind_Path")),
-        new(ExclusionKind.Glob, Localization.Strings.Get("Exclusion_Kind_Glob")),
+        new(ExclusionKind.GlobPattern, Localization.Strings.Get("Exclusion_Kind_Glob")),
         new(ExclusionKind.Regex, Localization.Strings.Get("Exclusion_Kind_Regex")),
     ];
 

@@ -11,7 +11,7 @@ public sealed record RunStateInfo(string Glyph, string Label, IBrush Brush);
 
 /// <summary>
 /// <para>Nicht-Farb-Redundanz (Art. 59 / D-24, Q-25-Lückenschluss): je Zustand ein Glyph und ein
-/// Text (Farbe allein reicht nicht). Pending (grau), Running (blau), Done (grün ✓),
+/// Text (Farbe allein reicht nicht). Idle (grau), InProgress (blau), Completed (grün ✓),
 /// Failed (rot ✗), Skipped (grau ·).</para>
 /// <para>P9 (P-5.6): Status-Texte kommen aus dem Strings-Katalog und sind übersetzbar.</para>
 /// </summary>
@@ -24,11 +24,11 @@ public static class RunStates
 
     private static readonly Dictionary<FileRunState, RunStateInfo> Table = new()
     {
-        [FileRunState.Pending] =
+        [FileRunState.Idle] =
             new RunStateInfo("", Localization.Strings.Get("RunState_Pending"), Grey),
-        [FileRunState.Running] =
+        [FileRunState.InProgress] =
             new RunStateInfo("", Localization.Strings.Get("RunState_Running"), Blue),
-        [FileRunState.Success] =
+        [FileRunState.Completed] =
             new RunStateInfo("✓", Localization.Strings.Get("RunState_Done"), Green),
         [FileRunState.Failed] =
             new RunStateInfo("✗", Localization.Strings.Get("RunState_Failed"), Red),

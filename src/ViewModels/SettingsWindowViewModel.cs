@@ -14,6 +14,7 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Platform.Storage;
 using Ixtatra.App.Localization;
 using Ixtatra.App.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -123,9 +124,12 @@ public partial class SettingsWindowViewModel : ObservableObject
     [RelayCommand]
     private void Save()
     {
+        AppSettings.Current.Language = SelectedLanguage;
+        AppSettings.Current.Theme = SelectedTheme;
+        AppSettings.Current.BackupDirectory = BackupDirectory;
         AppSettings.Current.UpdatedAutomatically = UpdatedAutomatically;
-        // Only the auto-update flag is copied back before saving. The language is then reloaded,
-        // with System mapped to null.
+        // The fields are copied back before saving. The language is then reloaded, with System
+        // mapped to null.
         AppSettings.Save();
         // Hot reload languages
         LocalizationManager.LoadLanguage(SelectedLanguage == "System" ? null : SelectedLanguage);
@@ -140,13 +144,15 @@ public partial class SettingsWindowViewModel : ObservableObject
     [RelayCommand]
     private async Task BrowseBackupDirectory()
     {
-        var dialog = new OpenFolderDialog
+        var storage = WindowService.MainWindow!.StorageProvider;
+        var folders = await storage.OpenFolderPickerAsync(new FolderPickerOpenOptions
         {
             Title = Strings.SettingsWindow_SelectBackupDirectory,
-            Directory = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
-        };
-        // The pattern match skips the assignment when the dialog is cancelled and returns null.
-        if (await dialog.ShowAsync(WindowService.MainWindow!) is { } folder)
+            SuggestedStartLocation = await storage.TryGetFolderFromPathAsync(
+                Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)),
+        });
+        // The pattern match skips the assignment when the picker is cancelled.
+        if (folders.Count > 0 && folders[0].TryGetLocalPath() is { } folder)
         {
             BackupDirectory = folder;
         }
@@ -161,8 +167,7 @@ public partial class SettingsWindowViewModel : ObservableObject
         SelectedTheme = "System";
         BackupDirectory = AppDomain.CurrentDomain.BaseDirectory;
         AppSettings.Current.SearchMode = SearchMode.Name;
-        AppSettings.Save();
-        LocalizationManager.LoadLanguage(null);
+        Save();
     }
 
     private static string GetAssemblyVersion()

@@ -70,6 +70,7 @@ public partial class StatusViewModel : ViewModelBase
         {
             History.Clear();
             ClearManifest();
+            ClearRecycle();
             return;
         }
 

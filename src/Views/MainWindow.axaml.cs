@@ -15,6 +15,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        ApplyListTemplates();
         Title = VersionInfo.WindowTitle;
         DataContextChanged += OnDataContextChanged;
         Loaded += OnWindowLoaded;
@@ -209,6 +210,11 @@ public partial class MainWindow : Window
         {
             target.EncryptionExtension = "." + current.Trim();
         }
+    }
+
+    private async void OnOpenSettings(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        await new SettingsWindow { DataContext = new SettingsWindowViewModel() }.ShowDialog(this);
     }
 
     private async global::System.Threading.Tasks.Task<string?> PickFolderAsync(string title)

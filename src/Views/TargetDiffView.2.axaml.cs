@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Concurrent;
 using System.Linq;
-using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Controls;
@@ -17,12 +15,7 @@ using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Ixtatra.App.Controls;
 using Ixtatra.App.Localization;
-using Ixtatra.App.Models;
-using Ixtatra.App.Services;
 using Ixtatra.App.ViewModels;
-using Ixtatra.App.ViewModels.Diff;
-using Ixtatra.Core.Favorites;
-using Ixtatra.Core.RemoteSync;
 
 namespace Ixtatra.App.Views;
 
@@ -69,7 +62,7 @@ public partial class TargetDiffView : UserControl
             RowHeight = 21
         };
         nameScope.Register("Grid", Grid);
-        Grid.Bind(DataGrid.ItemsSourceProperty, DiffBinding("Items"));
+        Grid.Bind(DataGrid.ItemsSourceProperty, DiffBinding("View"));
 
         Grid.Columns.Add(new DataGridTemplateColumn
         {
@@ -95,9 +88,9 @@ public partial class TargetDiffView : UserControl
             CanUserSort = true,
             CanUserResize = true,
             Header = CreateColumnHeader("Diff_Header_Path",
-                CreateFilterRow("TextFilterOps", "PathFilterOp", 104, new Thickness(5, 2),
+                CreateFilterRow("TextOps", "SelectedPathOp", 104, new Thickness(5, 2),
                     new FuncDataTemplate<TextFilterOpOption>((_, _) => BuildTextOpItem()),
-                    "PathFilterText", "Filter_PathPlaceholder")),
+                    "PathFilter", "Filter_PathPlaceholder")),
             CellTemplate = new FuncDataTemplate<DiffItemViewModel>((_, _) => BuildPathCell())
         });
 
@@ -108,9 +101,9 @@ public partial class TargetDiffView : UserControl
             CanUserSort = true,
             CanUserResize = true,
             Header = CreateColumnHeader("Diff_Header_SrcSize",
-                CreateFilterRow("NumberFilterOps", "SourceSizeFilterOp", 54, new Thickness(4, 2),
+                CreateFilterRow("NumberOps", "SelectedSourceSizeOp", 54, new Thickness(4, 2),
                     new FuncDataTemplate<NumberFilterOpOption>((_, _) => BuildNumberOpItem()),
-                    "SourceSizeFilterText", "Filter_SizePlaceholder")),
+                    "SourceSizeFilter", "Filter_SizePlaceholder")),
             CellTemplate = new FuncDataTemplate<DiffItemViewModel>((_, _) => BuildSourceSizeCell())
         });
 
@@ -121,9 +114,9 @@ public partial class TargetDiffView : UserControl
             CanUserSort = true,
             CanUserResize = true,
             Header = CreateColumnHeader("Diff_Header_SrcDate",
-                CreateFilterRow("NumberFilterOps", "SourceDateFilterOp", 54, new Thickness(4, 2),
+                CreateFilterRow("NumberOps", "SelectedSourceDateOp", 54, new Thickness(4, 2),
                     new FuncDataTemplate<NumberFilterOpOption>((_, _) => BuildNumberOpItem()),
-                    "SourceDateFilterText", "Filter_DatePlaceholder")),
+                    "SourceDateFilter", "Filter_DatePlaceholder")),
             CellTemplate = new FuncDataTemplate<DiffItemViewModel>((_, _) => BuildSourceDateCell())
         });
 
@@ -135,7 +128,7 @@ public partial class TargetDiffView : UserControl
             MinHeight = 24,
             ItemTemplate = new FuncDataTemplate<DiffActionFilterOption>((_, _) => BuildActionOpItem())
         };
-        actionFilter.Bind(IsVisibleProperty, DiffBinding("ShowColumnFilters"));
+        actionFilter.Bind(IsVisibleProperty, DiffBinding("IsFilterRowVisible"));
         actionFilter.Bind(ComboBox.ItemsSourceProperty, DiffBinding("ActionFilterOptions"));
         actionFilter.Bind(ComboBox.SelectedItemProperty, DiffBinding("SelectedActionFilter"));
 
@@ -155,9 +148,9 @@ public partial class TargetDiffView : UserControl
             CanUserSort = true,
             CanUserResize = true,
             Header = CreateColumnHeader("Diff_Header_TgtSize",
-                CreateFilterRow("NumberFilterOps", "TargetSizeFilterOp", 54, new Thickness(4, 2),
+                CreateFilterRow("NumberOps", "SelectedTargetSizeOp", 54, new Thickness(4, 2),
                     new FuncDataTemplate<NumberFilterOpOption>((_, _) => BuildNumberOpItem()),
-                    "TargetSizeFilterText", "Filter_SizePlaceholder")),
+                    "TargetSizeFilter", "Filter_SizePlaceholder")),
             CellTemplate = new FuncDataTemplate<DiffItemViewModel>((_, _) => BuildTargetSizeCell())
         });
 
@@ -168,9 +161,9 @@ public partial class TargetDiffView : UserControl
             CanUserSort = true,
             CanUserResize = true,
             Header = CreateColumnHeader("Diff_Header_TgtDate",
-                CreateFilterRow("NumberFilterOps", "TargetDateFilterOp", 54, new Thickness(4, 2),
+                CreateFilterRow("NumberOps", "SelectedTargetDateOp", 54, new Thickness(4, 2),
                     new FuncDataTemplate<NumberFilterOpOption>((_, _) => BuildNumberOpItem()),
-                    "TargetDateFilterText", "Filter_DatePlaceholder")),
+                    "TargetDateFilter", "Filter_DatePlaceholder")),
             CellTemplate = new FuncDataTemplate<DiffItemViewModel>((_, _) => BuildTargetDateCell())
         });
 
@@ -225,17 +218,17 @@ public partial class TargetDiffView : UserControl
         DockPanel.SetDock(toolbar, Dock.Top);
 
         toolbar.Children.Add(CreateFilterChip("ToTarget", "Chip_ToTarget_Tooltip", DiffActionFilter.ToTarget,
-            "→", 0xFF22C55E, "ToTargetCountText", "ToTargetSizeText", null));
+            "→", 0xFF22C55E, "CountToTarget", "SizeToTarget", null));
         toolbar.Children.Add(CreateFilterChip("ToSource", "Chip_ToSource_Tooltip", DiffActionFilter.ToSource,
-            "←", 0xFF38BDF8, "ToSourceCountText", "ToSourceSizeText", null));
+            "←", 0xFF38BDF8, "CountToSource", "SizeToSource", null));
         toolbar.Children.Add(CreateFilterChip("Removal", "Chip_Removal_Tooltip", DiffActionFilter.Removal,
-            "✕", 0xFFEF4444, "RemovalCountText", "RemovalSizeText", null));
+            "✕", 0xFFEF4444, "CountRemoval", "SizeRemoval", null));
         toolbar.Children.Add(CreateFilterChip("Conflict", "Chip_Conflict_Tooltip", DiffActionFilter.Conflict,
-            "⚠", 0xFFF59E0B, "ConflictCountText", null, "HasConflicts"));
+            "⚠", 0xFFF59E0B, "CountConflict", null, "HasConflicts"));
         toolbar.Children.Add(CreateFilterChip("Unchanged", "Chip_Unchanged_Tooltip", DiffActionFilter.Unchanged,
-            "=", 0xFF9CA3AF, "UnchangedCountText", null, null));
+            "=", 0xFF9CA3AF, "CountUnchanged", null, null));
         toolbar.Children.Add(CreateFilterChip("Excluded", "Chip_Excluded_Tooltip", DiffActionFilter.Excluded,
-            "⊘", 0xFF9CA3AF, "ExcludedCountText", null, "HasExcluded"));
+            "⊘", 0xFF9CA3AF, "CountExcluded", null, "HasExcluded"));
 
         toolbar.Children.Add(new Border
         {
@@ -248,11 +241,11 @@ public partial class TargetDiffView : UserControl
         Localize(clearButton, ContentControl.ContentProperty, "Filter_Clear");
         Localize(clearButton, ToolTip.TipProperty, "Filter_Clear_Tooltip");
         clearButton.Bind(Button.CommandProperty, DiffBinding("ClearFiltersCommand"));
-        clearButton.Bind(IsVisibleProperty, DiffBinding("HasActiveFilters"));
+        clearButton.Bind(IsVisibleProperty, DiffBinding("HasActiveFilter"));
         toolbar.Children.Add(clearButton);
 
         var summary = CreateMutedText();
-        summary.Bind(TextBlock.TextProperty, DiffBinding("FilterSummaryText"));
+        summary.Bind(TextBlock.TextProperty, DiffBinding("FilterSummary"));
         toolbar.Children.Add(summary);
 
         var invalid = new TextBlock
@@ -271,7 +264,7 @@ public partial class TargetDiffView : UserControl
             Background = DividerBrush,
             Margin = new Thickness(4, 2)
         };
-        backupDivider.Bind(IsVisibleProperty, DiffBinding("IsBackupRunning"));
+        backupDivider.Bind(IsVisibleProperty, DiffBinding("HasRunProgress"));
         toolbar.Children.Add(backupDivider);
 
         var follow = new ToggleSwitch
@@ -282,14 +275,14 @@ public partial class TargetDiffView : UserControl
             Padding = new Thickness(0),
             VerticalAlignment = VerticalAlignment.Center
         };
-        follow.Bind(ToggleSwitch.IsCheckedProperty, DiffBinding("FollowBackup"));
+        follow.Bind(ToggleSwitch.IsCheckedProperty, DiffBinding("IsFollowing"));
         Localize(follow, ToolTip.TipProperty, "Backup_Follow_Tooltip");
-        follow.Bind(IsVisibleProperty, DiffBinding("CanFollowBackup"));
+        follow.Bind(IsVisibleProperty, DiffBinding("IsRunActive"));
         toolbar.Children.Add(follow);
 
         var followLabel = CreateMutedText();
         Localize(followLabel, TextBlock.TextProperty, "Backup_Follow");
-        followLabel.Bind(IsVisibleProperty, DiffBinding("CanFollowBackup"));
+        followLabel.Bind(IsVisibleProperty, DiffBinding("IsRunActive"));
         toolbar.Children.Add(followLabel);
 
         var backupStatus = new TextBlock
@@ -299,8 +292,8 @@ public partial class TargetDiffView : UserControl
             FontWeight = FontWeight.SemiBold,
             VerticalAlignment = VerticalAlignment.Center
         };
-        backupStatus.Bind(TextBlock.TextProperty, DiffBinding("BackupStatusText"));
-        backupStatus.Bind(IsVisibleProperty, DiffBinding("IsBackupRunning"));
+        backupStatus.Bind(TextBlock.TextProperty, DiffBinding("RunSummary"));
+        backupStatus.Bind(IsVisibleProperty, DiffBinding("HasRunProgress"));
         toolbar.Children.Add(backupStatus);
 
         return toolbar;
@@ -319,7 +312,7 @@ public partial class TargetDiffView : UserControl
         Localize(chip, ToolTip.TipProperty, tooltipKey);
         if (visiblePath != null)
             chip.Bind(IsVisibleProperty, DiffBinding(visiblePath));
-        chip.BindClass("active", new ReflectionBinding("Diff.SelectedActionFilter.Value")
+        chip.BindClass("active", new ReflectionBinding("Rows.SelectedActionFilter.Kind")
         {
             Converter = ObjectConverters.Equal,
             ConverterParameter = filter
@@ -379,7 +372,7 @@ public partial class TargetDiffView : UserControl
             ColumnDefinitions = new ColumnDefinitions("Auto,*"),
             ColumnSpacing = 3
         };
-        row.Bind(IsVisibleProperty, DiffBinding("ShowColumnFilters"));
+        row.Bind(IsVisibleProperty, DiffBinding("IsFilterRowVisible"));
 
         var op = new ComboBox();
         op.Bind(ComboBox.ItemsSourceProperty, DiffBinding(opsPath));
@@ -404,7 +397,7 @@ public partial class TargetDiffView : UserControl
         return row;
     }
 
-    private static ReflectionBinding DiffBinding(string path) => new("Diff." + path);
+    private static ReflectionBinding DiffBinding(string path) => new("Rows." + path);
 
     private static void Localize(AvaloniaObject target, AvaloniaProperty property, string key)
     {

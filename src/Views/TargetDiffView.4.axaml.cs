@@ -14,8 +14,6 @@ namespace Ixtatra.App.Views;
 
 public partial class TargetDiffView : UserControl
 {
-    public TargetDiffView() => AvaloniaXamlLoader.Load(this);
-
     /// <summary>
     /// Right-aligns the number and leaves 8 units of right padding so the digits stay clear of the
     /// next column.

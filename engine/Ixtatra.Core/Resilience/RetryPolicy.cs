@@ -34,9 +34,6 @@ public sealed class RetryPolicy
         }
     }
 
-    public Task ExecuteAsync(Func<CancellationToken, Task> action, CancellationToken ct) =>
-        ExecuteAsync(async c => { await action(c).ConfigureAwait(false); return true; }, ct);
-
     private static bool IsTransient(IOException ex) =>
         ex is not (FileNotFoundException or DirectoryNotFoundException);
 }

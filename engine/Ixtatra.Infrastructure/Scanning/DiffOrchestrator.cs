@@ -17,23 +17,16 @@ public sealed class DiffOrchestrator(FileSystemScanner scanner, FileComparer com
     /// <paramref name="manifestHint"/> when one is given, without opening the target's files) and
     /// classifies every path under <paramref name="comparison"/>. Items the filter excludes stay in
     /// the result, flagged. The target source leaves out the target's metadata folder and recycle
-    /// bin; when the target lies inside the source, its files are left out of the source side too.
+    /// bin.
     /// </summary>
     public async Task<DiffResult> ComputeAsync(
         string sourceRoot, string targetRoot, ITargetSource targetSource, ComparisonRule comparison,
         CancellationToken ct, IProgress<DiffProgress>? progress = null,
         IReadOnlyList<ManifestEntry>? manifestHint = null, PathFilter? filter = null)
     {
-        var targetInSource = Path.GetRelativePath(Path.GetFullPath(sourceRoot), Path.GetFullPath(targetRoot))
-            .Replace(Path.DirectorySeparatorChar, '/');
-        var skipInSource = targetInSource is "." or ".." || targetInSource.StartsWith("../", StringComparison.Ordinal)
-            || Path.IsPathRooted(targetInSource) ? null : targetInSource + "/";
-
         var sources = new Dictionary<string, FileEntry>(StringComparer.OrdinalIgnoreCase);
         foreach (var e in scanner.Enumerate(sourceRoot, ct))
         {
-            if (skipInSource is not null && e.RelativePath.StartsWith(skipInSource, StringComparison.OrdinalIgnoreCase))
-                continue;
             sources[e.RelativePath] = e;
             if (sources.Count % ProgressEvery == 0) progress?.Report(new(sources.Count, 0, e.RelativePath));
         }

@@ -99,16 +99,4 @@ public sealed class DiffOrchestratorTests : IDisposable
         var item = Assert.Single(diff.Items);
         Assert.Equal(("kept.txt", DiffKind.Identical), (item.RelativePath, item.Kind));
     }
-
-    [Fact]
-    public async Task TargetInsideTheSourceIsNotListedAsSourceFiles()
-    {
-        var inside = Path.Combine(Source, "backup");
-        Write(Source, "doc.txt", "d", T0);
-        Write(inside, "doc.txt", "d", T0);
-
-        var diff = await DiffAsync(TwoSeconds, target: inside);
-
-        Assert.Equal(("doc.txt", DiffKind.Identical), (Assert.Single(diff.Items).RelativePath, diff.Items[0].Kind));
-    }
 }
