@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
+using Ixtatra.App.Services;
 using Ixtatra.App.ViewModels;
 using Ixtatra.App.Views;
 
@@ -12,6 +13,7 @@ public partial class App : Application
 
     public override void OnFrameworkInitializationCompleted()
     {
+        SettingsWindowViewModel.ApplyTheme(AppSettings.Current.Theme);
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             desktop.MainWindow = new MainWindow { DataContext = new MainWindowViewModel() };
         base.OnFrameworkInitializationCompleted();

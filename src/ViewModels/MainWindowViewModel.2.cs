@@ -317,6 +317,8 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
         RunBackupCommand.NotifyCanExecuteChanged();
         RunRestoreCommand.NotifyCanExecuteChanged();
         CleanupCommand.NotifyCanExecuteChanged();
+        DirectSimulateCommand.NotifyCanExecuteChanged();
+        DirectBackupCommand.NotifyCanExecuteChanged();
     }
 
     private void NewJob()
@@ -344,7 +346,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
     private void DuplicateJob()
     {
         if (SelectedJob is null) return;
-        var clone = SelectedJob.Clone(SelectedJob.Name + " (Kopie)");
+        var clone = SelectedJob.Clone(Strings.Format("Job_CopyNameFormat", SelectedJob.Name));
         Jobs.Add(clone);
         SelectedJob = clone;
         MarkDirty();

@@ -285,8 +285,8 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
                         if (missingCount >= 2)
                         {
                             HasManifestWarning = true;
-                            ManifestWarning = $"Ziel '{spec.Path}': Manifest weicht von den Zieldateien ab ({missingCount} von {sampleList.Count} Stichproben fehlen). Eine Manifest-Reparatur wird empfohlen.";
-                            Log("[Hinweis] " + ManifestWarning);
+                            ManifestWarning = Localization.Strings.Format("ManifestWarning_MismatchFormat", spec.Path, missingCount, sampleList.Count);
+                            Log(Localization.Strings.Get("Log_NotePrefix") + ManifestWarning);
                         }
                     }
 
@@ -299,7 +299,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
                         if (lastRun?.Record.Status is RunStatus.Cancelled or RunStatus.Failed)
                         {
                             HasManifestWarning = true;
-                            ManifestWarning = $"Ziel '{spec.Path}': Der letzte Sicherungslauf war unvollständig ({lastRun.StatusDisplay}). Eine Manifest-Reparatur wird empfohlen.";
+                            ManifestWarning = Localization.Strings.Format("ManifestWarning_LastRunIncompleteFormat", spec.Path, lastRun.StatusDisplay);
                         }
                     }
 

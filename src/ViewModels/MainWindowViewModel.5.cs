@@ -131,15 +131,15 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
         if (_runStartedAt is null || p.TotalBytes <= 0) return "";
         var elapsed = DateTime.Now - _runStartedAt.Value;
         if (elapsed.TotalSeconds < 2 || p.BytesProcessed <= 0)
-            return "Restzeit: ermittle…";
+            return Strings.Get("Eta_Estimating");
         if (p.BytesProcessed >= p.TotalBytes)
-            return "fast fertig";
+            return Strings.Get("Eta_AlmostDone");
         var remainingBytes = p.TotalBytes - p.BytesProcessed;
         var rate = p.BytesProcessed / elapsed.TotalSeconds; // bytes per second
-        if (rate <= 0) return "Restzeit: ermittle…";
+        if (rate <= 0) return Strings.Get("Eta_Estimating");
         var remaining = TimeSpan.FromSeconds(remainingBytes / rate);
         var endsAt = DateTime.Now + remaining;
-        return $"Restzeit {FormatDuration(remaining)} · fertig {FormatEndTime(endsAt)} · {FormatBytes((long)rate)}/s";
+        return Strings.Format("Eta_RemainingFormat", FormatDuration(remaining), FormatEndTime(endsAt), FormatBytes((long)rate));
     }
 
     private static string FormatDuration(TimeSpan ts)
@@ -153,7 +153,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
     private static string FormatEndTime(DateTime end)
     {
         // Today: show only time; otherwise include date so long jobs that end tomorrow stay obvious.
-        return end.Date == DateTime.Now.Date ? end.ToString("HH:mm:ss") : end.ToString("dd.MM. HH:mm");
+        return end.Date == DateTime.Now.Date ? end.ToString("HH:mm:ss") : end.ToString(Strings.Get("Eta_EndDatePattern"));
     }
 
     // ---------- Logging ----------

@@ -174,9 +174,8 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
                         .Sum(it => it.Source?.Size ?? 0L);
                     if (free < needed + FreeSpaceReserveBytes)
                     {
-                        Log(string.Format(
-                            CultureInfo.CurrentCulture,
-                            "[Warnung] Freier Speicherplatz auf Ziel '{0}' ist knapp: {1} frei, benötigt ca. {2}.",
+                        Log(Strings.Format(
+                            "Log_LowFreeSpaceFormat",
                             root,
                             FormatBytes(free),
                             FormatBytes(needed)));

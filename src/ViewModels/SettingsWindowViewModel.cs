@@ -48,9 +48,11 @@ public partial class SettingsWindowViewModel : ObservableObject
     /// <summary>
     /// Called by the generated SelectedTheme setter after the value changes, so picking a theme
     /// restyles the whole app immediately. Any value other than Light or Dark, including System,
-    /// selects the Default variant.
+    /// selects the Default variant. The program start applies the saved theme the same way.
     /// </summary>
-    partial void OnSelectedThemeChanged(string theme)
+    partial void OnSelectedThemeChanged(string theme) => ApplyTheme(theme);
+
+    public static void ApplyTheme(string theme)
     {
         if (theme == "Light")
             Application.Current!.RequestedThemeVariant = Avalonia.Styling.ThemeVariant.Light;
