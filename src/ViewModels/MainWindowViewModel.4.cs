@@ -533,6 +533,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
                 Failures.Add(new FailureItemViewModel(failure));
 
             StatusText = Strings.Format("StatusBar_RestoreDoneFormat", report.Restored, report.Failures.Count);
+            _lastBytesProcessed = report.ProcessedBytes;
             LastRestoreSummary = BuildRunSummary(0, 0, report.Restored, report.Failures.Count);
             Log(StatusText);
             await PersistRunRecordAsync(spec.Path, selectedTarget.IsSingleArchive, BuildRunRecord(report, RunMode.Restore), CancellationToken.None);

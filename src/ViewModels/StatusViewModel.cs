@@ -51,9 +51,6 @@ public partial class StatusViewModel : ViewModelBase
     partial void OnSelectedTargetChanged(TargetEditorViewModel? value)
     {
         OnPropertyChanged(nameof(HasTarget));
-        TargetSummary = value is null
-            ? Localization.Strings.Get("Status_NoTargetSelected")
-            : string.IsNullOrWhiteSpace(value.Path) ? Localization.Strings.Get("Status_NoPathSet") : value.Path;
         _ = ReloadAsync();
     }
 
@@ -66,6 +63,9 @@ public partial class StatusViewModel : ViewModelBase
         _loadCts = new CancellationTokenSource();
         var ct = _loadCts.Token;
         var t = SelectedTarget;
+        TargetSummary = t is null
+            ? Localization.Strings.Get("Status_NoTargetSelected")
+            : string.IsNullOrWhiteSpace(t.Path) ? Localization.Strings.Get("Status_NoPathSet") : t.Path;
         if (t is null || string.IsNullOrWhiteSpace(t.Path))
         {
             History.Clear();
