@@ -37,5 +37,8 @@ public static class Program
         var culture = Strings.Resolve(language);
         CultureInfo.DefaultThreadCurrentUICulture = culture;
         CultureInfo.CurrentUICulture = culture;
+        // A language chosen in the settings window wins over the one saved from the About window.
+        if (Services.AppSettings.Current.Language != "System")
+            LocalizationManager.LoadLanguage(Services.AppSettings.Current.Language);
     }
 }

@@ -1,15 +1,15 @@
 using System.Globalization;
-using Ixtatra.Core.Configuration;
 
 namespace Ixtatra.App.Localization;
 
 /// <summary>Switches the language of the texts read from now on (windows opened afterwards).</summary>
 public static class LocalizationManager
 {
-    /// <param name="culture">A culture name such as "de"; null selects the system's language.</param>
+    /// <param name="culture">A culture name such as "de"; null selects the language saved in the About window, as at start.</param>
     public static void LoadLanguage(string? culture)
     {
-        var info = culture is null ? Strings.Resolve(LanguageSetting.Auto) : new CultureInfo(culture);
+        if (culture is null) { Program.ApplySavedCulture(); return; }
+        var info = new CultureInfo(culture);
         CultureInfo.CurrentUICulture = info;
         CultureInfo.DefaultThreadCurrentUICulture = info;
     }

@@ -31,9 +31,6 @@ public sealed class PathFilter
         _regexes = valid.Where(r => r.Kind == ExclusionKind.Regex).Select(r => new Regex(r.Pattern, Options, MatchTimeout)).ToArray();
     }
 
-    /// <summary>A filter that excludes nothing.</summary>
-    public static PathFilter Empty { get; } = new([]);
-
     public static PathFilter Create(IEnumerable<ExclusionRule> rules) => new(rules);
 
     /// <summary>Whether the pattern is usable for its kind (non-blank; a regex must compile).</summary>

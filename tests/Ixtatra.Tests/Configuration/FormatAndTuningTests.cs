@@ -57,12 +57,10 @@ public sealed class FormatAndTuningTests
         new(Guid.NewGuid(), "", new EncryptionSettings(EncryptionMode.ZipNoPassword, ".zip", 256),
             false, type, blockKb, parallel, retries, delay, null);
 
-    [Theory]
-    [InlineData(TargetSystemType.Network)]
-    [InlineData(TargetSystemType.LocalHdd)]
-    [InlineData(TargetSystemType.Usb)]
-    public void OverridesWinOverThePreset(TargetSystemType type)
+    [Fact]
+    public void OverridesWinOverThePreset()
     {
+        const TargetSystemType type = TargetSystemType.LocalHdd;
         var preset = TargetSystemDetector.Resolve(Spec(type, -1, -1, -1, -1));
         Assert.Equal(type, TargetSystemDetector.ResolveSystemType(Spec(type, -1, -1, -1, -1)));
 

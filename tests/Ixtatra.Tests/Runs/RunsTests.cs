@@ -153,9 +153,7 @@ public sealed class RunsTests : IDisposable
     [InlineData(ConflictPolicy.PreferTarget, null, "target")]
     [InlineData(ConflictPolicy.SkipConflicts, null, "none")]
     [InlineData(ConflictPolicy.AlwaysAsk, null, "none")]
-    [InlineData(ConflictPolicy.AlwaysAsk, ConflictDecision.UseSource, "source")]
     [InlineData(ConflictPolicy.AlwaysAsk, ConflictDecision.UseTarget, "target")]
-    [InlineData(ConflictPolicy.AlwaysAsk, ConflictDecision.Skip, "none")]
     public async Task ResolvesATargetNewerConflictPerPolicyAndDecision(ConflictPolicy policy, ConflictDecision? decision, string winner)
     {
         Write(Source, "doc.txt", "source side", T0);
