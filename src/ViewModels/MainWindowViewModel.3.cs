@@ -260,14 +260,13 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
                 var capturedTargetIndex = i + 1;
                 var capturedTargetCount = job.Targets.Count;
                 var diffProgress = new DispatcherProgress<DiffProgress>(p => DiffScanStatus = FormatDiffProgress(p, capturedTargetIndex, capturedTargetCount));
-                var diff = await Task.Run(() => ComputeTargetDiffAsync(profile, spec, pwd, diffProgress, token, isThisTargetPhysicalScan), token);
+                var manifestHint = t.IsSingleArchive || isThisTargetPhysicalScan
+                    ? null
+                    : await TryLoadManifestEntriesAsync(spec.Path, false, spec.Encryption, pwd, token);
+                var diff = await Task.Run(() => ComputeTargetDiffAsync(profile, spec, pwd, manifestHint, diffProgress, token), token);
 
                 if (!t.IsSingleArchive)
                 {
-                    var manifestHint = isThisTargetPhysicalScan
-                        ? null
-                        : await TryLoadManifestEntriesAsync(spec.Path, false, spec.Encryption, pwd, token);
-
                     if (!isThisTargetPhysicalScan && manifestHint?.Count > 0)
                     {
                         var targetTuning = TargetSystemDetector.Resolve(spec);

@@ -355,7 +355,8 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
                     {
                         var diffProgress = new DispatcherProgress<DiffProgress>(f => DiffScanStatus = Strings.Format("DiffProgress_ScanningFormat",
                             $"[{Path.GetFileName(spec.Path)}]", f.SourceScanned, f.TargetScanned));
-                        diff = await Task.Run(() => ComputeTargetDiffAsync(profile, spec, pwd, diffProgress, token), token);
+                        var manifestHint = await TryLoadManifestEntriesAsync(spec.Path, false, spec.Encryption, pwd, token);
+                        diff = await Task.Run(() => ComputeTargetDiffAsync(profile, spec, pwd, manifestHint, diffProgress, token), token);
                     }
                     else
                     {

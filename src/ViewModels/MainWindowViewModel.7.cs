@@ -68,7 +68,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
             HashSet<string>? archiveSourcePaths = null;
             if (!run.ReusedGrid.Contains(target.Id))
             {
-                DiffResult archiveDiff = await Task.Run(() => ComputeTargetDiffAsync(run.Profile, spec, pwd, null, ct), ct).ConfigureAwait(false);
+                DiffResult archiveDiff = await Task.Run(() => ComputeTargetDiffAsync(run.Profile, spec, pwd, null, null, ct), ct).ConfigureAwait(false);
                 await PopulateRunGridAsync(archiveGrid, archiveDiff, run.Profile, spec, target, pwd, ct).ConfigureAwait(false);
                 archiveSourcePaths = archiveDiff.Items
                     .Where(it => it.Source is not null)
@@ -156,7 +156,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
             }
             else
             {
-                diff = await Task.Run(() => ComputeTargetDiffAsync(run.Profile, spec, pwd, diffProgress, ct), ct).ConfigureAwait(false);
+                diff = await Task.Run(() => ComputeTargetDiffAsync(run.Profile, spec, pwd, manifestHint, diffProgress, ct), ct).ConfigureAwait(false);
             }
         }
 
@@ -349,19 +349,16 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
             : failure));
 
     /// <summary>The diff of the job's source against one target: the archive's listing for a single
-    /// archive, else a scan seeded from the target's manifest (a physical scan when asked for).</summary>
+    /// archive, else a scan seeded from the target's manifest entries the caller loaded (null: a physical scan).</summary>
     private async Task<DiffResult> ComputeTargetDiffAsync(
-        BackupProfile profile, TargetSpec spec, string? pwd, IProgress<DiffProgress>? progress, CancellationToken ct,
-        bool physicalScan = false)
+        BackupProfile profile, TargetSpec spec, string? pwd, IReadOnlyList<ManifestEntry>? manifestHint,
+        IProgress<DiffProgress>? progress, CancellationToken ct)
     {
         var filter = BuildFilter(profile);
         if (spec.Encryption.Format.IsSingleArchive)
             return await _archiveRunner.ComputeDiffAsync(
                 profile.Sources[0], spec.Path, pwd, profile.Comparison, ct, progress, filter).ConfigureAwait(false);
 
-        var manifestHint = physicalScan
-            ? null
-            : await TryLoadManifestEntriesAsync(spec.Path, false, spec.Encryption, pwd, ct).ConfigureAwait(false);
         var targetSource = _factory.CreateTargetSource(spec.Path, spec.Encryption, pwd);
         return await _diffOrch.ComputeAsync(
             profile.Sources[0], spec.Path, targetSource, profile.Comparison, ct, progress, manifestHint, filter).ConfigureAwait(false);
