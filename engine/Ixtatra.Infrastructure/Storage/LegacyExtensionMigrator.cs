@@ -38,7 +38,7 @@ public sealed class LegacyExtensionMigrator(string targetFolder, string extensio
                 File.Move(c.Path, dest);
                 renamed++;
             }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
             {
                 failures.Add(relative + ": " + ex.Message);
             }

@@ -24,6 +24,7 @@ public sealed class TargetMaintenanceTests : StorageTestBase
         Assert.True(probe.AllRenameSafe);
         Assert.False((await new LegacyExtensionMigrator(Target, ".zaes", "wrong").ProbeAsync(Ct)).AllRenameSafe);
         Assert.False((await new LegacyExtensionMigrator(Target, ".zaes", null).ProbeAsync(Ct)).AllRenameSafe);
+        Assert.Equal(2, (await new LegacyExtensionMigrator(Target, ".zaes", "wrong").RenameAllAsync(Ct)).Failures.Count);
 
         var renamed = await new LegacyExtensionMigrator(Target, ".zaes", "pw").RenameAllAsync(Ct);
         Assert.Equal(2, renamed.Renamed);
