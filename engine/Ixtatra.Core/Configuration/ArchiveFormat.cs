@@ -42,7 +42,7 @@ public sealed class ArchiveFormat
         if (!SupportsCompression) return compression;
         if (!Supports(compression.Algorithm))
             return new CompressionSettings(DefaultAlgorithm, CompressionRange.For(DefaultAlgorithm).Default);
-        var level = CompressionRange.For(compression.Algorithm).Clamp(compression.Level);
+        var level = compression.EffectiveLevel;
         return level == compression.Level ? compression : compression with { Level = level };
     }
 }

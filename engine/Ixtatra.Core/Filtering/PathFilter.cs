@@ -28,7 +28,7 @@ public sealed class PathFilter
         var globs = valid.Where(r => r.Kind == ExclusionKind.GlobPattern).Select(r => Normalize(r.Pattern)).ToList();
         _nameGlobs = globs.Where(g => !g.Contains('/')).Select(GlobToRegex).ToArray();
         _pathGlobs = globs.Where(g => g.Contains('/')).Select(GlobToRegex).ToArray();
-        _regexes = valid.Where(r => r.Kind == ExclusionKind.Regex).Select(r => new Regex(r.Pattern, Options, MatchTimeout)).ToArray();
+        _regexes = valid.Where(r => r.Kind == ExclusionKind.Regex).Select(r => TryRegex(r.Pattern)!).ToArray();
     }
 
     public static PathFilter Create(IEnumerable<ExclusionRule> rules) => new(rules);
@@ -39,8 +39,14 @@ public sealed class PathFilter
         if (string.IsNullOrWhiteSpace(pattern)) return false;
         if (kind == ExclusionKind.Path) return Normalize(pattern).Length > 0;
         if (kind != ExclusionKind.Regex) return true;
-        try { _ = new Regex(pattern, Options, MatchTimeout); return true; }
-        catch (ArgumentException) { return false; }
+        return TryRegex(pattern) is not null;
+    }
+
+    /// <summary>The compiled regex rule, or null when the pattern does not compile.</summary>
+    private static Regex? TryRegex(string pattern)
+    {
+        try { return new Regex(pattern, Options, MatchTimeout); }
+        catch (ArgumentException) { return null; }
     }
 
     public bool IsExcluded(string relativePath)

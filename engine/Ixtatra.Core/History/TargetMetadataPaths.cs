@@ -8,6 +8,10 @@ public static class TargetMetadataPaths
 {
     public const string FolderName = ".ixtatra";
 
+    /// <summary>Whether a target-relative ('/'-separated) path lies in the metadata folder.</summary>
+    public static bool IsMetadata(string relativePath) =>
+        relativePath.StartsWith(FolderName + "/", StringComparison.OrdinalIgnoreCase);
+
     public static string MetadataDirectory(string targetPath, bool isSingleArchive) =>
         Path.Combine(isSingleArchive ? Path.GetDirectoryName(Path.GetFullPath(targetPath)) ?? "" : targetPath, FolderName);
 

@@ -7,10 +7,20 @@ public static class ContentHasher
 {
     public static string ToHex(XxHash128 hash) => Convert.ToHexStringLower(hash.GetCurrentHash());
 
-    public static async Task<string> ComputeAsync(Stream content, CancellationToken ct)
+    /// <summary>Copies <paramref name="input"/> to <paramref name="output"/>, hashing what passes; reports and returns the bytes copied.</summary>
+    internal static async Task<long> CopyAsync(
+        Stream input, Stream output, XxHash128 hash, int bufferSize, IProgress<long>? progress, CancellationToken ct)
     {
-        var hash = new XxHash128();
-        await hash.AppendAsync(content, ct).ConfigureAwait(false);
-        return ToHex(hash);
+        var buffer = new byte[bufferSize];
+        long total = 0;
+        int read;
+        while ((read = await input.ReadAsync(buffer, ct).ConfigureAwait(false)) > 0)
+        {
+            hash.Append(buffer.AsSpan(0, read));
+            await output.WriteAsync(buffer.AsMemory(0, read), ct).ConfigureAwait(false);
+            total += read;
+            progress?.Report(total);
+        }
+        return total;
     }
 }

@@ -39,10 +39,7 @@ public sealed class ManifestStore(string targetPath, bool isSingleArchive, Encry
     {
         var data = JsonSerializer.SerializeToUtf8Bytes(manifest, Json);
         if (_encrypted) data = Encrypt(data);
-        Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-        string temp = FilePath + ".tmp";
-        await File.WriteAllBytesAsync(temp, data, ct).ConfigureAwait(false);
-        File.Move(temp, FilePath, overwrite: true);
+        await AtomicFile.WriteAllBytesAsync(FilePath, data, ct).ConfigureAwait(false);
     }
 
     private byte[] Encrypt(byte[] plain)

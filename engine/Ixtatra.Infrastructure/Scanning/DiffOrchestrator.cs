@@ -41,8 +41,7 @@ public sealed class DiffOrchestrator(FileSystemScanner scanner, FileComparer com
         if (manifestHint is { Count: > 0 })
         {
             foreach (var m in manifestHint)
-                AddTarget(new FileEntry(m.RelativePath, m.Size,
-                    new DateTimeOffset(DateTime.SpecifyKind(m.LastWriteUtc, DateTimeKind.Utc))));
+                AddTarget(m.ToFileEntry());
         }
         else
         {

@@ -32,7 +32,7 @@ internal sealed class DpapiSecretStore(string path) : ISecretStore
             var plain = SecretFile.Serialize(current);
             var data = ProtectedData.Protect(plain, null, DataProtectionScope.CurrentUser);
             CryptographicOperations.ZeroMemory(plain);
-            await SecretFile.WriteAsync(path, data, ct);
+            await AtomicFile.WriteAllBytesAsync(path, data, ct);
         }
         finally { _gate.Release(); }
     }

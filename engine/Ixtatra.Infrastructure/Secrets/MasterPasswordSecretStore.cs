@@ -134,6 +134,6 @@ public sealed class MasterPasswordSecretStore : ISecretStore, IDisposable
             aes.Encrypt(data.AsSpan(NonceOffset, NonceSize), plain, data.AsSpan(HeaderSize + TagSize),
                         data.AsSpan(HeaderSize, TagSize), data.AsSpan(0, HeaderSize));
         CryptographicOperations.ZeroMemory(plain);
-        return SecretFile.WriteAsync(path, data, ct);
+        return AtomicFile.WriteAllBytesAsync(path, data, ct);
     }
 }

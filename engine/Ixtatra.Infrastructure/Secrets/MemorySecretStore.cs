@@ -13,11 +13,7 @@ public sealed class MemorySecretStore : ISecretStore
 
     public Task ApplyAsync(IReadOnlyDictionary<string, byte[]?> entries, CancellationToken ct = default)
     {
-        foreach (var (id, value) in entries)
-        {
-            if (value is null) _entries.TryRemove(id, out _);
-            else _entries[id] = value.ToArray();
-        }
+        SecretFile.Apply(_entries, entries);
         return Task.CompletedTask;
     }
 }

@@ -51,7 +51,7 @@ public sealed class LegacyExtensionMigrator(string targetFolder, string extensio
         var found = new List<(string, string, string?)>();
         foreach (var file in new FileSystemScanner().Enumerate(targetFolder, ct))
         {
-            if (file.RelativePath.StartsWith(TargetMetadataPaths.FolderName + "/", StringComparison.OrdinalIgnoreCase)
+            if (TargetMetadataPaths.IsMetadata(file.RelativePath)
                 || file.RelativePath.EndsWith(_extension, StringComparison.OrdinalIgnoreCase)) continue;
             string path = Path.Combine(targetFolder, file.RelativePath);
             string ext = Path.GetExtension(path);

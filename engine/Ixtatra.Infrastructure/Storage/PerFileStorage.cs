@@ -18,8 +18,7 @@ internal sealed class PerFileStorage(
     string root, string? extension, string? password, int aesKeySize,
     CompressionSettings? compression, int bufferSize, RecycleBin? recycleBin) : ITargetSource, IFileSink
 {
-    private const string TempSuffix = ".ixtmp";
-    private static readonly string MetadataPrefix = TargetMetadataPaths.FolderName + "/";
+    internal const string TempSuffix = ".ixtmp";
     private readonly int _bufferSize = Math.Max(4096, bufferSize);
 
     public string RootPath => root;
@@ -34,7 +33,7 @@ internal sealed class PerFileStorage(
         await Task.Yield();
         foreach (var file in new FileSystemScanner().Enumerate(root, ct))
         {
-            if (file.RelativePath.StartsWith(MetadataPrefix, StringComparison.OrdinalIgnoreCase)
+            if (TargetMetadataPaths.IsMetadata(file.RelativePath)
                 || file.RelativePath.EndsWith(TempSuffix, StringComparison.OrdinalIgnoreCase)) continue;
             if (extension is null) { yield return file; continue; }
             if (!file.RelativePath.EndsWith(extension, StringComparison.OrdinalIgnoreCase)) continue;
@@ -88,7 +87,7 @@ internal sealed class PerFileStorage(
             {
                 if (extension is null)
                 {
-                    bytes = await CopyAsync(content, output, hash, bytesProgress, ct).ConfigureAwait(false);
+                    bytes = await ContentHasher.CopyAsync(content, output, hash, _bufferSize, bytesProgress, ct).ConfigureAwait(false);
                 }
                 else
                 {
@@ -102,7 +101,7 @@ internal sealed class PerFileStorage(
                         CompressionMethod = store ? CompressionMethod.Stored : CompressionMethod.Deflated,
                         AESKeySize = password is null ? 0 : aesKeySize is 128 ? 128 : 256,
                     });
-                    bytes = await CopyAsync(content, zip, hash, bytesProgress, ct).ConfigureAwait(false);
+                    bytes = await ContentHasher.CopyAsync(content, zip, hash, _bufferSize, bytesProgress, ct).ConfigureAwait(false);
                     zip.CloseEntry();
                     zip.Finish();
                 }
@@ -138,21 +137,6 @@ internal sealed class PerFileStorage(
         }
         File.Delete(path);
         return false;
-    }
-
-    private async Task<long> CopyAsync(Stream input, Stream output, XxHash128 hash, IProgress<long>? progress, CancellationToken ct)
-    {
-        var buffer = new byte[_bufferSize];
-        long total = 0;
-        int read;
-        while ((read = await input.ReadAsync(buffer, ct).ConfigureAwait(false)) > 0)
-        {
-            hash.Append(buffer.AsSpan(0, read));
-            await output.WriteAsync(buffer.AsMemory(0, read), ct).ConfigureAwait(false);
-            total += read;
-            progress?.Report(total);
-        }
-        return total;
     }
 
     /// <summary>The plain size from the archive's directory (readable without the password); -1 when unreadable.</summary>

@@ -11,7 +11,7 @@ public sealed class PlainDuplicateCleanup(FileSystemScanner scanner)
     {
         string ext = encryptedFileExtension.StartsWith('.') ? encryptedFileExtension : "." + encryptedFileExtension;
         var files = scanner.Enumerate(targetPath, ct)
-            .Where(f => !f.RelativePath.StartsWith(TargetMetadataPaths.FolderName + "/", StringComparison.OrdinalIgnoreCase))
+            .Where(f => !TargetMetadataPaths.IsMetadata(f.RelativePath))
             .ToList();
         var archives = files.Where(f => f.RelativePath.EndsWith(ext, StringComparison.OrdinalIgnoreCase))
             .Select(f => f.RelativePath)

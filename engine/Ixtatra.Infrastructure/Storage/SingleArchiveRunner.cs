@@ -17,7 +17,6 @@ namespace Ixtatra.Infrastructure.Storage;
 /// <summary>A single-archive target: one ZIP file at the target path, rewritten as a whole by each backup.</summary>
 public sealed class SingleArchiveRunner(FileSystemScanner scanner)
 {
-    private const string TempSuffix = ".ixtmp";
     private const int BufferSize = 81920;
 
     /// <summary>Compares the source with the archive's entries.</summary>
@@ -41,9 +40,7 @@ public sealed class SingleArchiveRunner(FileSystemScanner scanner)
     {
         var started = DateTime.UtcNow;
         string archivePath = Path.GetFullPath(spec.Path);
-        string? aesPassword = spec.Encryption.Format.NeedsPassword
-            ? (string.IsNullOrEmpty(password) ? throw new InvalidOperationException("This target's mode needs its password.") : password)
-            : null;
+        string? aesPassword = StorageProviderFactory.NeededPassword(spec.Encryption, password);
         var tuning = TargetSystemDetector.Resolve(spec);
         var retry = RetryPolicy.FromTuning(tuning.MaxRetries, tuning.RetryInitialDelayMs);
         var comparer = new FileComparer();
@@ -51,7 +48,7 @@ public sealed class SingleArchiveRunner(FileSystemScanner scanner)
         var previous = new Dictionary<string, FileEntry>(StringComparer.OrdinalIgnoreCase);
         if (previousEntries is not null)
             foreach (var e in previousEntries)
-                previous[e.RelativePath] = new FileEntry(e.RelativePath, e.Size, new DateTimeOffset(DateTime.SpecifyKind(e.LastWriteUtc, DateTimeKind.Utc)));
+                previous[e.RelativePath] = e.ToFileEntry();
         else
             await foreach (var e in new ArchiveTargetSource(archivePath, aesPassword).ListAsync(ct).ConfigureAwait(false))
                 previous[e.RelativePath] = e;
@@ -60,7 +57,7 @@ public sealed class SingleArchiveRunner(FileSystemScanner scanner)
         var files = scanner.Enumerate(sourceRoot, ct)
             .Where(f => filter?.IsExcluded(f.RelativePath) != true
                 && !string.Equals(Path.GetFullPath(Path.Combine(sourceRoot, f.RelativePath)), archivePath, StringComparison.OrdinalIgnoreCase)
-                && !f.RelativePath.EndsWith(TempSuffix, StringComparison.OrdinalIgnoreCase))
+                && !f.RelativePath.EndsWith(PerFileStorage.TempSuffix, StringComparison.OrdinalIgnoreCase))
             .OrderBy(f => f.RelativePath, StringComparer.OrdinalIgnoreCase)
             .ToList();
 
@@ -75,7 +72,7 @@ public sealed class SingleArchiveRunner(FileSystemScanner scanner)
         });
 
         Directory.CreateDirectory(Path.GetDirectoryName(archivePath)!);
-        string temp = archivePath + TempSuffix;
+        string temp = archivePath + PerFileStorage.TempSuffix;
         ZipFile? old = File.Exists(archivePath) ? PerFileStorage.OpenZip(archivePath, aesPassword) : null;
         try
         {
@@ -126,16 +123,8 @@ public sealed class SingleArchiveRunner(FileSystemScanner scanner)
                                 AESKeySize = aesPassword is null ? 0 : 256,
                             });
                             var hash = new XxHash128();
-                            var buffer = new byte[BufferSize];
-                            long length = 0;
-                            int read;
-                            while ((read = await input.ReadAsync(buffer, ct).ConfigureAwait(false)) > 0)
-                            {
-                                hash.Append(buffer.AsSpan(0, read));
-                                await zip.WriteAsync(buffer.AsMemory(0, read), ct).ConfigureAwait(false);
-                                length += read;
-                                if (error is null) bytes += read;
-                            }
+                            long length = await ContentHasher.CopyAsync(input, zip, hash, BufferSize, null, ct).ConfigureAwait(false);
+                            if (error is null) bytes += length;
                             zip.CloseEntry();
                             written.Add(new ManifestEntry(path, length, current.LastWriteTimeUtc.UtcDateTime,
                                 ContentHash: ContentHasher.ToHex(hash), Algorithm: compression.Algorithm, Level: compression.EffectiveLevel));
@@ -186,12 +175,8 @@ public sealed class SingleArchiveRunner(FileSystemScanner scanner)
         string archivePath, string? password, string destinationRoot, IProgress<RunProgress>? progress, CancellationToken ct)
     {
         var source = new ArchiveTargetSource(archivePath, string.IsNullOrEmpty(password) ? null : password);
-        var ops = new List<FileOperation>();
-        await foreach (var entry in source.ListAsync(ct).ConfigureAwait(false))
-            ops.Add(new FileOperation(FileOperationKind.RestoreToSource,
-                new DiffItem(entry.RelativePath, null, entry, DiffKind.TargetMissingFromSource)));
         var sink = new StorageProviderFactory().CreateSourceSinkForRestore(destinationRoot, BufferSize);
-        return await RestoreCoordinator.RunAsync(ops, source, sink, Environment.ProcessorCount, progress,
-            RetryPolicy.FromTuning(0, 0), ct).ConfigureAwait(false);
+        return await new RestoreCoordinator(scanner).RunAsync(archivePath, source, sink, Environment.ProcessorCount, progress,
+            ct, RetryPolicy.FromTuning(0, 0)).ConfigureAwait(false);
     }
 }

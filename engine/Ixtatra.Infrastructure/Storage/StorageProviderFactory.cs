@@ -30,7 +30,7 @@ public sealed class StorageProviderFactory
             NeededPassword(encryption, password), encryption.AesKeySize,
             compression is null ? null : encryption.Format.Normalize(compression), bufferSize, recycleBin);
 
-    private static string? NeededPassword(EncryptionSettings encryption, string? password)
+    internal static string? NeededPassword(EncryptionSettings encryption, string? password)
     {
         if (!encryption.Format.NeedsPassword) return null;
         return string.IsNullOrEmpty(password)

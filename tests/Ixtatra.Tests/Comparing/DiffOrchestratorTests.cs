@@ -5,29 +5,15 @@ using Ixtatra.Core.Manifest;
 using Ixtatra.Core.Scanning;
 using Ixtatra.Infrastructure.Scanning;
 using Ixtatra.Infrastructure.Storage;
+using Ixtatra.Tests.Storage;
 
 namespace Ixtatra.Tests.Comparing;
 
-public sealed class DiffOrchestratorTests : IDisposable
+public sealed class DiffOrchestratorTests : StorageTestBase
 {
-    private static readonly DateTime T0 = new(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
     private static readonly ComparisonRule TwoSeconds = new(ComparisonMode.SizeAndModifiedTime, TimeSpan.FromSeconds(2));
 
-    private readonly string _dir = Directory.CreateTempSubdirectory("ixtatra-cmp-").FullName;
-    private string Source => Path.Combine(_dir, "src");
-    private string Target => Path.Combine(_dir, "tgt");
-
-    public void Dispose() => Directory.Delete(_dir, recursive: true);
-
-    private static CancellationToken Ct => TestContext.Current.CancellationToken;
-
-    private static void Write(string root, string relativePath, string content, DateTime lastWriteUtc)
-    {
-        var path = Path.Combine(root, relativePath);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, content);
-        File.SetLastWriteTimeUtc(path, lastWriteUtc);
-    }
+    private string Source => Path.Combine(Dir, "src");
 
     private Task<DiffResult> DiffAsync(ComparisonRule rule, IReadOnlyList<ManifestEntry>? hint = null, PathFilter? filter = null,
         string? target = null)

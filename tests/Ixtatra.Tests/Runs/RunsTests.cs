@@ -9,35 +9,20 @@ using Ixtatra.Core.Scanning;
 using Ixtatra.Core.Storage;
 using Ixtatra.Infrastructure.Scanning;
 using Ixtatra.Infrastructure.Storage;
+using Ixtatra.Tests.Storage;
 
 namespace Ixtatra.Tests.Runs;
 
-public sealed class RunsTests : IDisposable
+public sealed class RunsTests : StorageTestBase
 {
     private const string Password = "s3cret";
-    private static readonly DateTime T0 = new(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
     private static readonly TargetTuning Tuning = new(65536, 4, 1, 1);
 
-    private readonly string _dir = Directory.CreateTempSubdirectory("ixtatra-runs-").FullName;
-    private readonly StorageProviderFactory _factory = new();
-    private string Source => Path.Combine(_dir, "src");
-    private string Target => Path.Combine(_dir, "tgt");
-
-    public void Dispose() => Directory.Delete(_dir, recursive: true);
-
-    private static CancellationToken Ct => TestContext.Current.CancellationToken;
+    private string Source => Path.Combine(Dir, "src");
 
     private sealed class Sync<T>(Action<T> report) : IProgress<T>
     {
         public void Report(T value) => report(value);
-    }
-
-    private static void Write(string root, string relativePath, string content, DateTime lastWriteUtc)
-    {
-        var path = Path.Combine(root, relativePath);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, content);
-        File.SetLastWriteTimeUtc(path, lastWriteUtc);
     }
 
     private static string Read(string root, string relativePath) => File.ReadAllText(Path.Combine(root, relativePath));
@@ -57,12 +42,12 @@ public sealed class RunsTests : IDisposable
         IReadOnlyDictionary<string, ConflictDecision>? decisions = null, List<FileRunEvent>? events = null)
     {
         string? pwd = PasswordFor(spec);
-        var targetSource = _factory.CreateTargetSource(spec.Path, spec.Encryption, pwd);
+        var targetSource = Factory.CreateTargetSource(spec.Path, spec.Encryption, pwd);
         var diff = await new DiffOrchestrator(new FileSystemScanner(), new FileComparer())
             .ComputeAsync(Source, spec.Path, targetSource, profile.Comparison, Ct);
         var bin = spec.RecycleBin?.Enabled == true ? new RecycleBin(spec.Path) : null;
-        var sink = _factory.CreateTargetSink(spec.Path, spec.Encryption, pwd, 65536, profile.CompressionFor(spec), bin);
-        var sourceSink = _factory.CreateSourceSinkForRestore(Source, 65536);
+        var sink = Factory.CreateTargetSink(spec.Path, spec.Encryption, pwd, 65536, profile.CompressionFor(spec), bin);
+        var sourceSink = Factory.CreateSourceSinkForRestore(Source, 65536);
         return await new BackupCoordinator().RunAsync(profile, spec, Tuning, diff, decisions, sink, targetSource, sourceSink,
             RetryPolicy.FromTuning(1, 1), events is null ? null : new Sync<FileRunEvent>(e => { lock (events) events.Add(e); }),
             null, null, Ct);
@@ -108,18 +93,18 @@ public sealed class RunsTests : IDisposable
         var binned = await new RecycleBin(Target).GetSummaryAsync(Ct);
         Assert.Equal(2, binned.FileCount);
 
-        string pwd = PasswordFor(spec) ?? "", full = Path.Combine(_dir, "full"), incremental = Path.Combine(_dir, "inc");
+        string pwd = PasswordFor(spec) ?? "", full = Path.Combine(Dir, "full"), incremental = Path.Combine(Dir, "inc");
         var restore = new RestoreCoordinator(new FileSystemScanner());
-        var fullReport = await restore.RunAsync(Target, _factory.CreateTargetSource(Target, spec.Encryption, pwd),
-            _factory.CreateSourceSinkForRestore(full, 65536), parallelism: 2, progress: null, ct: Ct, retryPolicy: RetryPolicy.FromTuning(0, 0));
+        var fullReport = await restore.RunAsync(Target, Factory.CreateTargetSource(Target, spec.Encryption, pwd),
+            Factory.CreateSourceSinkForRestore(full, 65536), parallelism: 2, progress: null, ct: Ct, retryPolicy: RetryPolicy.FromTuning(0, 0));
         Assert.Equal((3, 0), (fullReport.Restored, fullReport.Failures.Count));
         Assert.False(File.Exists(Path.Combine(full, "gone.txt")));
         AssertSameFiles(Source, full, TimeSpan.Zero, "keep.txt", "sub/changed.txt", "new.txt");
 
         Write(incremental, "keep.txt", "keep", T0);
         Write(incremental, "sub/changed.txt", "local edit", T0.AddHours(2));
-        var incReport = await restore.RunIncrementalAsync(incremental, Target, _factory.CreateTargetSource(Target, spec.Encryption, pwd),
-            _factory.CreateSourceSinkForRestore(incremental, 65536), profile.Comparison, ConflictPolicy.PreferNewer, 2, null, Ct,
+        var incReport = await restore.RunIncrementalAsync(incremental, Target, Factory.CreateTargetSource(Target, spec.Encryption, pwd),
+            Factory.CreateSourceSinkForRestore(incremental, 65536), profile.Comparison, ConflictPolicy.PreferNewer, 2, null, Ct,
             RetryPolicy.FromTuning(0, 0));
         Assert.Equal((1, 2), (incReport.Restored, incReport.Skipped));
         AssertSameFiles(Source, incremental, TimeSpan.Zero, "keep.txt", "new.txt");
@@ -182,13 +167,13 @@ public sealed class RunsTests : IDisposable
         });
         var spec = Spec(EncryptionMode.None);
         var profile = Profile();
-        var targetSource = _factory.CreateTargetSource(Target, spec.Encryption, null);
+        var targetSource = Factory.CreateTargetSource(Target, spec.Encryption, null);
         var diff = await new DiffOrchestrator(new FileSystemScanner(), new FileComparer())
             .ComputeAsync(Source, Target, targetSource, profile.Comparison, Ct);
 
         var ex = await Assert.ThrowsAsync<BackupCanceledException>(() => new BackupCoordinator().RunAsync(
-            profile, spec, Tuning with { Parallelism = 1 }, diff, null, _factory.CreateTargetSink(Target, spec.Encryption, null, 4096),
-            targetSource, _factory.CreateSourceSinkForRestore(Source, 4096), RetryPolicy.FromTuning(0, 0), events, null,
+            profile, spec, Tuning with { Parallelism = 1 }, diff, null, Factory.CreateTargetSink(Target, spec.Encryption, null, 4096),
+            targetSource, Factory.CreateSourceSinkForRestore(Source, 4096), RetryPolicy.FromTuning(0, 0), events, null,
             entries => { checkpoints.Add(entries.Count); return Task.CompletedTask; }, cts.Token));
 
         Assert.Equal(55, ex.PartialReport.Copied);
@@ -226,7 +211,7 @@ public sealed class RunsTests : IDisposable
     [InlineData(EncryptionMode.SingleArchive7zAes256, CompressionAlgorithm.Deflate)]
     public async Task BacksUpToASingleArchiveAndExtractsIt(EncryptionMode mode, CompressionAlgorithm algorithm)
     {
-        var spec = Spec(mode, path: Path.Combine(_dir, "out", "backup.zip"));
+        var spec = Spec(mode, path: Path.Combine(Dir, "out", "backup.zip"));
         string? pwd = PasswordFor(spec);
         var profile = Profile();
         var compression = new CompressionSettings(algorithm, 6);
@@ -244,14 +229,14 @@ public sealed class RunsTests : IDisposable
         var diff = await runner.ComputeDiffAsync(Source, spec.Path, pwd, profile.Comparison, Ct);
         Assert.All(diff.Items, item => Assert.Equal(DiffKind.Identical, item.Kind));
 
-        string outDir = Path.Combine(_dir, "extracted");
+        string outDir = Path.Combine(Dir, "extracted");
         var extracted = await runner.ExtractAsync(spec.Path, pwd, outDir, null, Ct);
         Assert.Equal((2, 0), (extracted.Restored, extracted.Failures.Count));
         AssertSameFiles(Source, outDir, TimeSpan.FromSeconds(2), "a.txt", "sub/b.txt");
 
         if (pwd is not null)
         {
-            var wrong = await runner.ExtractAsync(spec.Path, "wrong", Path.Combine(_dir, "wrong"), null, Ct);
+            var wrong = await runner.ExtractAsync(spec.Path, "wrong", Path.Combine(Dir, "wrong"), null, Ct);
             Assert.Equal((0, 2), (wrong.Restored, wrong.Failures.Count));
         }
     }

@@ -12,12 +12,21 @@ public abstract class StorageTestBase : IDisposable
     protected static CancellationToken Ct => TestContext.Current.CancellationToken;
     protected static readonly DateTimeOffset Time1 = new(2024, 3, 1, 10, 20, 30, TimeSpan.Zero);
     protected static readonly DateTimeOffset Time2 = new(2024, 4, 2, 11, 0, 0, TimeSpan.Zero);
+    protected static readonly DateTime T0 = new(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
 
     protected string Target => Path.Combine(Dir, "target");
 
     public void Dispose()
     {
         if (Directory.Exists(Dir)) Directory.Delete(Dir, true);
+    }
+
+    protected static void Write(string root, string relativePath, string content, DateTime lastWriteUtc)
+    {
+        var path = Path.Combine(root, relativePath);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, content);
+        File.SetLastWriteTimeUtc(path, lastWriteUtc);
     }
 
     protected static EncryptionSettings Enc(EncryptionMode mode, string ext = ".zip") => new(mode, ext, 256);
