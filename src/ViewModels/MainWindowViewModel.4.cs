@@ -373,7 +373,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
                             if (samples.Count < 50) samples.Add($"[{Path.GetFileName(spec.Path)}] {d.RelativePath}");
                         }
                     // A target without a usable recycle bin deletes for good.
-                    if (!(t.RecycleBinEnabled && t.RecycleBinAvailable)) anyHardDelete = true;
+                    if (spec.RecycleBin?.Enabled != true) anyHardDelete = true;
                 }
                 if (total > 0 && !await DeleteConfirmDialog.ShowAsync(_ownerWindow, samples, total, recycleMode: !anyHardDelete))
                 {
