@@ -3,8 +3,6 @@ namespace Ixtatra.Core.Storage;
 /// <summary>Writes, replaces and removes files under a root, addressed by source-relative paths ('/'-separated).</summary>
 public interface IFileSink
 {
-    string RootPath { get; }
-
     /// <summary>Physical path of a relative path on this sink, including a per-file archive extension.</summary>
     string MapTargetPath(string relativePath);
 

@@ -5,8 +5,6 @@ namespace Ixtatra.Core.Storage;
 /// <summary>A target read as the source-relative files it holds, whatever its storage mode.</summary>
 public interface ITargetSource
 {
-    string RootPath { get; }
-
     /// <summary>Every stored file as a source-relative entry (plain name, plain size where known, its time).
     /// Metadata (<c>.ixtatra</c>) and the recycle bin are left out.</summary>
     IAsyncEnumerable<FileEntry> ListAsync(CancellationToken ct);

@@ -8,8 +8,6 @@ namespace Ixtatra.Infrastructure.Storage;
 /// <summary>A single-archive target (one ZIP file) read as its entries; physical paths are the entry names.</summary>
 internal sealed class ArchiveTargetSource(string archivePath, string? password) : ITargetSource
 {
-    public string RootPath => archivePath;
-
     public string MapPhysicalPath(string relativePath) => relativePath;
 
     public async IAsyncEnumerable<FileEntry> ListAsync([EnumeratorCancellation] CancellationToken ct)

@@ -21,8 +21,6 @@ internal sealed class PerFileStorage(
     internal const string TempSuffix = ".ixtmp";
     private readonly int _bufferSize = Math.Max(4096, bufferSize);
 
-    public string RootPath => root;
-
     public string MapTargetPath(string relativePath) =>
         Path.Combine(root, relativePath.Replace('/', Path.DirectorySeparatorChar)) + extension;
 
