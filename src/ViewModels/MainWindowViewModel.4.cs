@@ -215,16 +215,16 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
                     merged[e.RelativePath] = e;
 
             // 1b) Mirror targets only: diff items present on both sides that this
-            // run didn't write; the source metadata stands in, without a hash.
+            // run didn't write; they stand as they are on the target, without a hash.
             if (diff is not null && !isSingleArchive)
                 foreach (var item in diff.Items)
-                    if (item.Kind == DiffKind.Identical && item.Target is not null && item.Source is not null
+                    if (item.Target is not null && item.Source is not null
                         && !merged.ContainsKey(item.RelativePath))
                     {
                         merged[item.RelativePath] = new ManifestEntry(
                             item.RelativePath,
-                            item.Source.Size,
-                            item.Source.LastWriteTimeUtc.UtcDateTime,
+                            item.Target.Size,
+                            item.Target.LastWriteTimeUtc.UtcDateTime,
                             ContentHash: "",
                             Algorithm: compression?.Algorithm ?? CompressionAlgorithm.Zstd,
                             Level: compression?.Level ?? 6);
