@@ -46,6 +46,8 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
                 _subscribedTargets.Add(target);
             }
         }
+        // The lists over the job's targets take the new job first, so they keep the selection set below.
+        OnPropertyChanged(nameof(SelectedJob));
         SelectedTarget = value?.Targets.FirstOrDefault();
         RestoreFromTarget = value?.Targets.FirstOrDefault();
         if (string.IsNullOrEmpty(RestoreToPath))

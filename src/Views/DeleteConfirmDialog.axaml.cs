@@ -34,7 +34,7 @@ public partial class DeleteConfirmDialog : Window
 
         if (samplePaths.Count > take)
         {
-            dlg.MoreText.Text = Strings.Format("DeleteConfirm_MoreFormat", samplePaths.Count - take);
+            dlg.MoreText.Text = Strings.Format("DeleteConfirm_MoreFormat", totalCount - take);
             dlg.MoreText.IsVisible = true;
         }
 

@@ -1,4 +1,6 @@
 using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Platform.Storage;
 using Ixtatra.App.Localization;
 using Ixtatra.App.Services;
@@ -10,6 +12,10 @@ namespace Ixtatra.App.Views;
 
 public partial class MainWindow : Window
 {
+    /// <summary>Leaves a bound number as it is while its field is empty.</summary>
+    public static readonly IValueConverter KeepNumberWhenEmpty =
+        new FuncValueConverter<object?, object?>(value => value, value => value ?? BindingOperations.DoNothing);
+
     private MainWindowViewModel? _subscribedVm;
 
     public MainWindow()

@@ -1,4 +1,8 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using Ixtatra.App.Localization;
+using Ixtatra.App.Views;
 using Ixtatra.Core.Configuration;
 using Ixtatra.Infrastructure.Manifest;
 
@@ -30,5 +34,55 @@ public sealed class AppFaultTests
         await Vm.RunAsync(vm, vm.RepairTargetCommand, t);
         var manifest = await new ManifestStore(dst, false, t.ToTargetSpec().Encryption, null).LoadAsync(default);
         Assert.Equal(14, manifest!.Entries.Single(e => e.RelativePath == "report.txt").Size);
+    }
+
+    [AvaloniaFact]
+    public async Task SelectingAJob_LeavesItsFirstTargetSelectedInTheTargetList()
+    {
+        using var s = new Scratch();
+        var (vm, window) = await AppJobTests.ShowMainAsync();
+        var first = Vm.AddJob(vm, s.Folder("a"));
+        Vm.AddTarget(vm, s.Folder("t1"));
+        Vm.AddJob(vm, s.Folder("b"));
+        Vm.AddTarget(vm, s.Folder("t2"));
+        window.GetLogicalDescendants().OfType<TabControl>().First().SelectedIndex = 1;
+        await Task.Delay(200);
+
+        vm.SelectedJob = first;
+        Assert.Same(first.Targets[0], vm.SelectedTarget);
+        vm.DuplicateJobCommand.Execute(null);
+        Assert.Same(vm.SelectedJob!.Targets[0], vm.SelectedTarget);
+        Assert.True(vm.RemoveTargetCommand.CanExecute(null));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ClearingANumberField_KeepsTheValue_WithoutAnError()
+    {
+        using var s = new Scratch();
+        var (vm, window) = await AppJobTests.ShowMainAsync();
+        var job = Vm.AddJob(vm, s.Folder("a"));
+        await Task.Delay(200);
+        var tolerance = window.GetLogicalDescendants().OfType<NumericUpDown>().First();
+
+        tolerance.Value = null;
+        Assert.False(DataValidationErrors.GetHasErrors(tolerance));
+        Assert.Equal(2, job.MTimeToleranceSeconds);
+        tolerance.Value = 7;
+        Assert.Equal(7, job.MTimeToleranceSeconds);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task DeleteConfirm_CountsTheRestFromTheTotal()
+    {
+        var owner = new Window();
+        owner.Show();
+        var samples = Enumerable.Range(0, 50).Select(i => $"f{i}.txt").ToList();
+        _ = DeleteConfirmDialog.ShowAsync(owner, samples, 909, recycleMode: true);
+        await Vm.UntilAsync(() => owner.OwnedWindows.OfType<DeleteConfirmDialog>().Any());
+        var more = owner.OwnedWindows.OfType<DeleteConfirmDialog>().Single().FindControl<TextBlock>("MoreText")!;
+        Assert.Equal(Strings.Format("DeleteConfirm_MoreFormat", 901), more.Text);
+        owner.Close();
     }
 }

@@ -25,7 +25,7 @@ public sealed class AppJobTests
         ((IAsyncRelayCommand)command).ExecuteAsync(parameter);
 
     /// <summary>Opens the main window as the program does; on a first start closes What's New.</summary>
-    private static async Task<(MainWindowViewModel Vm, MainWindow Window)> ShowMainAsync(bool firstStart = true)
+    internal static async Task<(MainWindowViewModel Vm, MainWindow Window)> ShowMainAsync(bool firstStart = true)
     {
         var vm = new MainWindowViewModel();
         var window = new MainWindow { DataContext = vm };
