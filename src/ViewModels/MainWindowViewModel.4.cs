@@ -233,13 +233,15 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
             if (prior is not null && sourcePaths is not null)
             {
                 // 2) Prior manifest fills in source paths not covered this run.
-                // If the current entry lacks ContentHash but the prior has one,
-                // adopt the prior's hash, algorithm and level.
+                // If the current entry lacks ContentHash but the prior has one and the
+                // file's size and time are the prior's, adopt the prior's hash, algorithm
+                // and level; an entry for a file that changed since stays without a hash.
                 foreach (var pe in prior.Entries)
                 {
                     if (merged.TryGetValue(pe.RelativePath, out var current))
                     {
-                        if (string.IsNullOrEmpty(current.ContentHash) && !string.IsNullOrEmpty(pe.ContentHash))
+                        if (string.IsNullOrEmpty(current.ContentHash) && !string.IsNullOrEmpty(pe.ContentHash)
+                            && current.Size == pe.Size && current.LastWriteUtc == pe.LastWriteUtc)
                             merged[pe.RelativePath] = current with
                             {
                                 ContentHash = pe.ContentHash,

@@ -4,6 +4,7 @@ using Avalonia.LogicalTree;
 using Ixtatra.App.Localization;
 using Ixtatra.App.Views;
 using Ixtatra.Core.Configuration;
+using Ixtatra.Core.Storage;
 using Ixtatra.Infrastructure.Manifest;
 
 namespace Ixtatra.Tests.App;
@@ -34,6 +35,32 @@ public sealed class AppFaultTests
         await Vm.RunAsync(vm, vm.RepairTargetCommand, t);
         var manifest = await new ManifestStore(dst, false, t.ToTargetSpec().Encryption, null).LoadAsync(default);
         Assert.Equal(14, manifest!.Entries.Single(e => e.RelativePath == "report.txt").Size);
+    }
+
+    [AvaloniaFact]
+    public async Task Backup_PutsAFileEditedOnTheTarget_IntoTheRecycleBin_AfterARepair()
+    {
+        using var s = new Scratch();
+        var src = s.Folder("src", ("keep.txt", "same"), ("notes.md", "source notes"));
+        var dst = s.Folder("dst");
+        var vm = await Vm.StartAsync();
+        var job = Vm.AddJob(vm, src);
+        var t = Vm.AddTarget(vm, dst);
+        await Vm.RunAsync(vm, vm.RunBackupCommand);
+
+        var notes = Path.Combine(dst, "notes.md");
+        File.WriteAllText(notes, "edited on the target by hand");
+        File.SetLastWriteTimeUtc(notes, DateTime.UtcNow.AddHours(1));
+        await Vm.RunAsync(vm, vm.RepairTargetCommand, t);
+        var manifest = await new ManifestStore(dst, false, t.ToTargetSpec().Encryption, null).LoadAsync(default);
+        Assert.NotEmpty(manifest!.Entries.Single(e => e.RelativePath == "keep.txt").ContentHash);
+
+        job.ConflictPolicy = ConflictPolicy.PreferSource;
+        t.RecycleBinEnabled = true;
+        await Vm.RunAsync(vm, vm.RunBackupCommand);
+        Assert.Equal("source notes", File.ReadAllText(notes));
+        var binned = Directory.GetFiles(new RecycleBin(dst).RecycleRoot, "notes.md", SearchOption.AllDirectories);
+        Assert.Equal("edited on the target by hand", File.ReadAllText(Assert.Single(binned)));
     }
 
     [AvaloniaFact]
