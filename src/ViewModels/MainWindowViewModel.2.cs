@@ -438,6 +438,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
         }
         catch (Exception ex)
         {
+            StatusText = Strings.Get("StatusBar_Error");
             Log(Strings.Get("Log_ErrorPrefix") + ex.Message);
         }
     }

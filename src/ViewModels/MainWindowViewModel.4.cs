@@ -338,7 +338,9 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
         var preComputedDiffs = new System.Collections.Concurrent.ConcurrentDictionary<Guid, DiffResult>();
 
         // OnlyOnTarget = Remove: all paths are batched into ONE dialog per run
-        // (never per file). Cancel aborts the WHOLE backup (not just this target).
+        // (never per file). Cancel aborts the WHOLE backup (not just this target);
+        // a failure before the dialog fails the run below like a target's failure.
+        System.Runtime.ExceptionServices.ExceptionDispatchInfo? promptFailure = null;
         if (profile.OnlyOnTarget == OnlyOnTargetPolicy.Remove && _ownerWindow is not null)
         {
             try
@@ -388,6 +390,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
                 }
             }
             catch (OperationCanceledException) { }
+            catch (Exception ex) { promptFailure = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex); }
         }
 
         var run = new TargetRunContext
@@ -402,6 +405,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
 
         try
         {
+            promptFailure?.Throw();
             await Parallel.ForEachAsync(
                 Enumerable.Range(0, job.Targets.Count),
                 new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, job.Targets.Count), CancellationToken = token },

@@ -224,7 +224,8 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
             return;
         }
 
-        await store.ChangeMasterPasswordAsync(newPassword, CancellationToken.None);
+        try { await store.ChangeMasterPasswordAsync(newPassword, CancellationToken.None); }
+        catch { store.Dispose(); throw; }
         DisposeVault();
         _vault = store;
         OnPropertyChanged(nameof(VaultStatusText));

@@ -22,7 +22,7 @@ public static class RunStates
     private static readonly IBrush Grey = new ImmutableSolidColorBrush(Color.Parse("#6B7280"));
     private static readonly IBrush Blue = new ImmutableSolidColorBrush(Color.Parse("#38BDF8"));
 
-    private static readonly Dictionary<FileRunState, RunStateInfo> Table = new()
+    private static Dictionary<FileRunState, RunStateInfo> Table => new()
     {
         [FileRunState.Idle] =
             new RunStateInfo("", Localization.Strings.Get("RunState_Pending"), Grey),

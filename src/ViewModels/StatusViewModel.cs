@@ -122,7 +122,7 @@ public partial class StatusViewModel : ViewModelBase
             RecycleSummary = $"{summary.FileCount:N0} · {FormatBytes(summary.TotalBytes)}"
                 + (summary.OldestDate.HasValue ? $" · {daysOld}d" : "");
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             HasRecycleNote = true;
             RecycleNote = Localization.Strings.Get("Status_RecycleReadError_Prefix") + ex.Message;
@@ -203,7 +203,7 @@ public partial class StatusViewModel : ViewModelBase
             ManifestHashAlgorithm = m.HashAlgorithm == HashAlgorithmKind.Xxhash3_128 ? "xxh3-128" : m.HashAlgorithm.ToString();
             ManifestSummary = $"{ManifestEntryCount:N0} · {ManifestGeneratedDisplay}";
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             HasManifestNote = true;
             ManifestNote = Localization.Strings.Get("Status_ManifestLoadError_Prefix") + ex.Message;

@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using Ixtatra.App.Localization;
+using Ixtatra.App.ViewModels;
 using Ixtatra.App.Views;
 using Ixtatra.Core.Configuration;
 using Ixtatra.Core.Storage;
@@ -111,5 +112,46 @@ public sealed class AppFaultTests
         var more = owner.OwnedWindows.OfType<DeleteConfirmDialog>().Single().FindControl<TextBlock>("MoreText")!;
         Assert.Equal(Strings.Format("DeleteConfirm_MoreFormat", 901), more.Text);
         owner.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Backup_WithRemovalsToConfirm_EndsWithAnError_WhenTheTargetIsUnreachable()
+    {
+        using var s = new Scratch();
+        var blocker = Path.Combine(s.Folder("files", ("blocker", "a file, not a folder")), "blocker");
+        var (vm, window) = await AppJobTests.ShowMainAsync();
+        Vm.AddJob(vm, s.Folder("src", ("a.txt", "alpha")), OnlyOnTargetPolicy.Remove);
+        Vm.AddTarget(vm, Path.Combine(blocker, "t"));
+
+        await Vm.RunAsync(vm, vm.RunBackupCommand);
+        Assert.Contains(Path.Combine(blocker, "t"), vm.BackupError);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Status_ShowsNoNoteOfTheOldTarget_WhenTheSelectionChangesDuringItsLoad()
+    {
+        using var s = new Scratch();
+        var vm = await Vm.StartAsync();
+        Vm.AddJob(vm, s.Folder("src", ("a.txt", "alpha")));
+        var target = Vm.AddTarget(vm, s.Folder("dst"));
+        target.RecycleBinEnabled = true;
+        await Vm.RunAsync(vm, vm.RunBackupCommand);
+
+        // The target is deselected just as its manifest, then its recycle bin, starts to load.
+        foreach (var property in new[] { nameof(StatusViewModel.HasManifest), nameof(StatusViewModel.RecyclePath) })
+        {
+            vm.SelectedTarget = target;
+            await vm.Status.ReloadAsync();
+            void Deselect(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+            {
+                if (e.PropertyName != property) return;
+                vm.Status.PropertyChanged -= Deselect;
+                vm.SelectedTarget = null;
+            }
+            vm.Status.PropertyChanged += Deselect;
+            await vm.Status.ReloadAsync();
+            Assert.False(vm.Status.HasManifestNote || vm.Status.HasRecycleNote, vm.Status.ManifestNote + vm.Status.RecycleNote);
+        }
     }
 }

@@ -93,6 +93,16 @@ public sealed class AppJobTests
         Assert.NotEqual(loaded.Id, again.Jobs[1].Id);
         Assert.NotNull(loaded.SelectedConflictOption);
         Assert.NotNull(loaded.SelectedOnlyOnTargetOption);
+
+        // The size-and-time entry of the comparison list sets that mode.
+        loaded.SelectedComparisonOption = loaded.ComparisonOptions.Single(o =>
+            o.Label == Ixtatra.App.Localization.Strings.Get("Compare_SizeMtime_Label"));
+        Assert.Equal(ComparisonMode.SizeAndModifiedTime, loaded.ComparisonMode);
+
+        // An unreadable jobs file is reported at start.
+        File.WriteAllText(AppPaths.JobsPath, "{ not json");
+        var broken = await Vm.StartAsync();
+        Assert.Equal((0, Ixtatra.App.Localization.Strings.Get("StatusBar_Error")), (broken.Jobs.Count, broken.StatusText));
     }
 
     [AvaloniaFact] // job 4
