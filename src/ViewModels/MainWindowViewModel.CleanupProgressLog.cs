@@ -19,8 +19,8 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
     {
         if (SelectedJob is null) return;
 
-        var encTargets = SelectedJob.Targets.Where(t => t.UsesEncryptedExtension).ToList();
-        if (encTargets.Count == 0)
+        var perFileTargets = SelectedJob.Targets.Where(t => t.UsesPerFileExtension).ToList();
+        if (perFileTargets.Count == 0)
         {
             CleanupSummary = Strings.Get("Log_CleanupNoEncTargets");
             Log(CleanupSummary);
@@ -38,7 +38,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
         {
             int totalDeleted = 0;
             long totalFreed = 0;
-            foreach (var t in encTargets)
+            foreach (var t in perFileTargets)
             {
                 var spec = t.ToTargetSpec();
                 var candidates = await Task.Run(
@@ -90,7 +90,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
 
     private void UpdateProgress(Ixtatra.Core.Coordination.RunProgress p)
     {
-        ProgressFraction = p.OperationsPercentage;
+        ProgressFraction = p.OperationsFraction;
         ProgressLabel = $"{p.CompletedOperations:N0} / {p.TotalOperations:N0} Ops · {FormatBytes(p.BytesProcessed)} / {FormatBytes(p.TotalBytes)}";
 
         var now = DateTime.Now;

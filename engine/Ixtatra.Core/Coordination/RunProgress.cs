@@ -14,7 +14,7 @@ public sealed class RunProgress
     public IReadOnlyList<RunFailure> Failures { get; init; } = [];
 
     /// <summary>Completed share of the operations as a fraction 0..1.</summary>
-    public double OperationsPercentage =>
+    public double OperationsFraction =>
         TotalOperations <= 0 ? 0 : Math.Clamp((double)CompletedOperations / TotalOperations, 0, 1);
 
     /// <summary>Combines the latest progress of targets running in parallel into one overall value.</summary>

@@ -9,7 +9,7 @@ public sealed class FileSystemScanner
     {
         RecurseSubdirectories = true,
         IgnoreInaccessible = true,
-        AttributesToSkip = 0,
+        AttributesToSkip = FileAttributes.None,
     };
 
     /// <summary>Every file under <paramref name="root"/>; nothing when the folder does not exist.</summary>

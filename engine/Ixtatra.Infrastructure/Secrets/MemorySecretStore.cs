@@ -9,7 +9,7 @@ public sealed class MemorySecretStore : ISecretStore
     private readonly ConcurrentDictionary<string, byte[]> _entries = new();
 
     public Task<byte[]?> GetAsync(string id, CancellationToken ct) =>
-        Task.FromResult(_entries.TryGetValue(id, out var value) ? (byte[]?)value.ToArray() : null);
+        Task.FromResult(_entries.TryGetValue(id, out var value) ? value.ToArray() : null);
 
     public Task ApplyAsync(IReadOnlyDictionary<string, byte[]?> entries, CancellationToken ct = default)
     {

@@ -7,9 +7,9 @@ namespace Ixtatra.Infrastructure.Storage;
 /// holding a file of that name) and deletes them.</summary>
 public sealed class PlainDuplicateCleanup(FileSystemScanner scanner)
 {
-    public Task<IReadOnlyList<PlainDuplicate>> ScanAsync(string targetPath, string encryptedFileExtension, CancellationToken ct) => Task.Run(() =>
+    public Task<IReadOnlyList<PlainDuplicate>> ScanAsync(string targetPath, string archiveExtension, CancellationToken ct) => Task.Run(() =>
     {
-        string ext = encryptedFileExtension.StartsWith('.') ? encryptedFileExtension : "." + encryptedFileExtension;
+        string ext = archiveExtension.StartsWith('.') ? archiveExtension : "." + archiveExtension;
         var files = scanner.Enumerate(targetPath, ct)
             .Where(f => !TargetMetadataPaths.IsMetadata(f.RelativePath))
             .ToList();
