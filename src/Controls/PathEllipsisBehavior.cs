@@ -94,8 +94,7 @@ public static class PathEllipsisBehavior
     private static double MeasureWidth(TextBlock tb, string text)
     {
         var typeface = new Typeface(tb.FontFamily, tb.FontStyle, tb.FontWeight);
-        var ft = new FormattedText(text, System.Globalization.CultureInfo.CurrentCulture,
-            FlowDirection.LeftToRight, typeface, tb.FontSize, null);
-        return ft.Width;
+        return new FormattedText(text, System.Globalization.CultureInfo.CurrentCulture,
+            FlowDirection.LeftToRight, typeface, tb.FontSize, null).Width;
     }
 }

@@ -11,8 +11,8 @@ public partial class ConflictDialog:Window{public ConflictDialog(){InitializeCom
 /// </summary>
 public static async System.Threading.Tasks.Task<System.ValueTuple<Core.Conflicts.ConflictDecision,bool>?> ShowAsync(Window owner,Core.Scanning.DiffItem item,int currentIndex,int total){var d=new ConflictDialog();d.HeaderText.Text=Localization.Strings.Format("Conflict_PromptFormat",currentIndex,total);d.PathText.Text=item.RelativePath;d.SourceText.Text=Format(item.Source);d.TargetText.Text=Format(item.Target);return await d.ShowDialog<System.ValueTuple<Core.Conflicts.ConflictDecision,bool>?>(owner);}
 /// <summary>
-/// A missing side shows a dash and a negative size shows "?"; a size of 2048 gives "2048 B, " plus
-/// the UTC time.
+/// One side's size and UTC write time; a missing side shows a dash and an unknown (negative) size
+/// shows "?".
 /// </summary>
 static string Format(Core.Scanning.FileEntry? e){if(e==null)return"—";var size=e.Size<0?"?":$"{e.Size} B";return $"{size}, {e.LastWriteTimeUtc:yyyy-MM-dd HH:mm:ss}";}
 void OnUseSource(object? s,RoutedEventArgs e)=>Close((Core.Conflicts.ConflictDecision.UseSource,ApplyToAllCheck.IsChecked==true));

@@ -29,8 +29,7 @@ public partial class DeleteConfirmDialog : Window
 
         // Show first 8 as a sample.
         int take = Math.Min(samplePaths.Count, 8);
-        var sample = samplePaths.Take(take).ToList();
-        dlg.SampleList.ItemsSource = sample;
+        dlg.SampleList.ItemsSource = samplePaths.Take(take).ToList();
 
         if (samplePaths.Count > take)
         {

@@ -18,7 +18,7 @@ public partial class MainWindow : Window
 
         var title = new TextBlock
         {
-            FontWeight = (FontWeight)600,
+            FontWeight = FontWeight.SemiBold,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
         title.Bind(TextBlock.TextProperty, new Binding("Title"));

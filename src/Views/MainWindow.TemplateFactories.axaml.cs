@@ -58,7 +58,7 @@ public partial class MainWindow : Window
             text.TextTrimming = TextTrimming.CharacterEllipsis;
             // A fully transparent background, unlike none, makes the whole text area hit-testable,
             // so right-clicking the blank space beside a short name still opens the menu.
-            text.Background = new ImmutableSolidColorBrush(0x00FFFFFF);
+            text.Background = Brushes.Transparent;
 
             var repairItem = new MenuItem();
             // ProvideValue may return either a binding that follows language changes or a plain

@@ -231,8 +231,7 @@ public partial class MainWindow : Window
             return null;
         }
 
-        var provider = topLevel.StorageProvider;
-        var result = await provider.OpenFolderPickerAsync(new FolderPickerOpenOptions
+        var result = await topLevel.StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
         {
             Title = title,
             AllowMultiple = false,

@@ -13,7 +13,7 @@ using Ixtatra.App.Localization;
 namespace Ixtatra.App.Views;
 
 /// <summary>
-/// Okno pro zadání hesla šifrované zálohy.
+/// Window for entering the password of an encrypted backup.
 /// </summary>
 public partial class PasswordPromptWindow : Window
 {

@@ -1,13 +1,11 @@
 /*
- * Loads the view's markup when it is constructed and provides static builders that each create a
- * new TextBlock for a table cell. Each builder binds the cell's text, and sometimes its opacity,
+ * Static builders that each create a new TextBlock for a table cell. Each builder binds the cell's text, and sometimes its opacity,
  * colour or tooltip, to property paths on the row's data context.
  */
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 
 namespace Ixtatra.App.Views;
@@ -18,7 +16,7 @@ public partial class TargetDiffView : UserControl
     /// Right-aligns the number and leaves 8 units of right padding so the digits stay clear of the
     /// next column.
     /// </summary>
-    private static Control BuildLineNumberCell(string textPath, string opacityPath)
+    private static Control BuildNumberCell(string textPath, string opacityPath)
     {
         var cell = new TextBlock
         {

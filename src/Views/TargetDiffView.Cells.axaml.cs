@@ -12,16 +12,14 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace Ixtatra.App.Views
 {
-    /// <summary>View backing TargetDiffView.axaml</summary>
+    /// <summary>One target's diff grid, built in code.</summary>
     public partial class TargetDiffView : UserControl
     {
         // The cells of the grid; the row's data context is a DiffItemViewModel.
-        private static FontFamily CreateIconFont() => MainWindow.IconFontFamily;
-
-        private static Control BuildMarkerCell() => BuildMarkerCell("StateGlyph", "StateBrush", "StateLabel");
+        private static Control BuildStateCell() => BuildMarkerCell("StateGlyph", "StateBrush", "StateLabel");
 
         /// <summary>Per-row fetch button; a spinner stands in for its glyph while the row's fetch runs.</summary>
-        private static Control BuildIconCell()
+        private static Control BuildFetchCell()
         {
             var glyph = new TextBlock
             {
@@ -68,9 +66,9 @@ namespace Ixtatra.App.Views
             return cell;
         }
 
-        private static Control BuildSourceSizeCell() => BuildLineNumberCell("SourceSize", "RowOpacity");
+        private static Control BuildSourceSizeCell() => BuildNumberCell("SourceSize", "RowOpacity");
         private static Control BuildSourceDateCell() => BuildContentCell("SourceDate", "RowOpacity");
-        private static Control BuildTargetSizeCell() => BuildLineNumberCell("TargetSize", "RowOpacity");
+        private static Control BuildTargetSizeCell() => BuildNumberCell("TargetSize", "RowOpacity");
         private static Control BuildTargetDateCell() => BuildContentCell("TargetDate", "RowOpacity");
 
         private static Control BuildActionCell()

@@ -30,7 +30,7 @@ public partial class TargetDiffView : UserControl
     {
         var nameScope = new NameScope();
 
-        Resources["IconFont"] = CreateIconFont();
+        Resources["IconFont"] = MainWindow.IconFontFamily;
 
         var removalStyle = new Style(x => x.OfType<TextBlock>().Class("removal"));
         removalStyle.Add(new Setter(TextBlock.TextDecorationsProperty, TextDecorations.Strikethrough));
@@ -69,7 +69,7 @@ public partial class TargetDiffView : UserControl
             Width = new DataGridLength(30),
             CanUserResize = false,
             CanUserSort = false,
-            CellTemplate = new FuncDataTemplate<DiffItemViewModel>((_, _) => BuildMarkerCell())
+            CellTemplate = new FuncDataTemplate<DiffItemViewModel>((_, _) => BuildStateCell())
         });
 
         Grid.Columns.Add(new DataGridTemplateColumn
@@ -77,7 +77,7 @@ public partial class TargetDiffView : UserControl
             Width = new DataGridLength(34),
             CanUserResize = false,
             CanUserSort = false,
-            CellTemplate = new FuncDataTemplate<DiffItemViewModel>((_, _) => BuildIconCell())
+            CellTemplate = new FuncDataTemplate<DiffItemViewModel>((_, _) => BuildFetchCell())
         });
 
         Grid.Columns.Add(new DataGridTemplateColumn
