@@ -187,16 +187,16 @@ public static class DiffFilters
             return false;
         }
 
-        var (target, dateOnly) = threshold.Value;
+        var (thresholdDate, dateOnly) = threshold.Value;
         var left = dateOnly ? value.Date : value;
         return op switch
         {
-            NumberFilterOp.Equal => left == target,
-            NumberFilterOp.NotEqual => left != target,
-            NumberFilterOp.Less => left < target,
-            NumberFilterOp.LessOrEqual => left <= target,
-            NumberFilterOp.Greater => left > target,
-            NumberFilterOp.GreaterOrEqual => left >= target,
+            NumberFilterOp.Equal => left == thresholdDate,
+            NumberFilterOp.NotEqual => left != thresholdDate,
+            NumberFilterOp.Less => left < thresholdDate,
+            NumberFilterOp.LessOrEqual => left <= thresholdDate,
+            NumberFilterOp.Greater => left > thresholdDate,
+            NumberFilterOp.GreaterOrEqual => left >= thresholdDate,
             _ => true,
         };
     }

@@ -20,8 +20,8 @@ public sealed partial class DiffGridViewModel : ViewModelBase
     private Regex? _pathRegex;
     private long? _sourceSizeThreshold;
     private long? _targetSizeThreshold;
-    private (DateTime Date, bool Exact)? _sourceDateThreshold;
-    private (DateTime Date, bool Exact)? _targetDateThreshold;
+    private (DateTime Value, bool DateOnly)? _sourceDateThreshold;
+    private (DateTime Value, bool DateOnly)? _targetDateThreshold;
 
     [ObservableProperty]
     private bool _isFilterRowVisible;
@@ -80,7 +80,7 @@ public sealed partial class DiffGridViewModel : ViewModelBase
 
         if (stats is not null)
         {
-            // Supplied by the builder, which did the agreed tallying against the whole
+            // Supplied by the builder, which counted against the whole
             // store—the grid may be seeded by a bounded fetch, so counting items here
             // would be wrong.
             CountToTarget = stats.CountToTarget;
@@ -233,12 +233,12 @@ public sealed partial class DiffGridViewModel : ViewModelBase
     // waiting on before it can act.
     public bool HasInvalidFilter =>
         (SelectedPathOp.Kind == TextFilterOp.Regex && !string.IsNullOrEmpty(PathFilter) && _pathRegex is null)
-        || IsBadNumber(SelectedSourceSizeOp, SourceSizeFilter, _sourceSizeThreshold)
-        || IsBadNumber(SelectedTargetSizeOp, TargetSizeFilter, _targetSizeThreshold)
-        || IsBadNumber(SelectedSourceDateOp, SourceDateFilter, _sourceDateThreshold)
-        || IsBadNumber(SelectedTargetDateOp, TargetDateFilter, _targetDateThreshold);
+        || IsInvalidThreshold(SelectedSourceSizeOp, SourceSizeFilter, _sourceSizeThreshold)
+        || IsInvalidThreshold(SelectedTargetSizeOp, TargetSizeFilter, _targetSizeThreshold)
+        || IsInvalidThreshold(SelectedSourceDateOp, SourceDateFilter, _sourceDateThreshold)
+        || IsInvalidThreshold(SelectedTargetDateOp, TargetDateFilter, _targetDateThreshold);
 
-    private static bool IsBadNumber<T>(NumberFilterOpOption op, string text, T? parsed) where T : struct =>
+    private static bool IsInvalidThreshold<T>(NumberFilterOpOption op, string text, T? parsed) where T : struct =>
         op.Kind != NumberFilterOp.Any && !string.IsNullOrWhiteSpace(text) && parsed is null;
 
     public IRelayCommand ClearFiltersCommand { get; }

@@ -24,7 +24,7 @@ public sealed partial class DiffItemViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(CanFetch))]
     public partial bool IsFetched { get; set; }
 
-    /// <summary>The item's state in the current run; Idle between runs (myfr.md G.14).</summary>
+    /// <summary>The item's state in the current run; Idle between runs.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsRunning))]
     [NotifyPropertyChangedFor(nameof(StateGlyph))]
@@ -59,16 +59,16 @@ public sealed partial class DiffItemViewModel : ObservableObject
     public bool IsRemoval { get; }
     public bool IsRunning => RunState == FileRunState.InProgress;
 
-    /// <summary>The state glyph cell (myfr.md G.14); empty column while the item is idle.</summary>
+    /// <summary>The state glyph cell; empty column while the item is idle.</summary>
     public string StateGlyph => RunStates.Info(RunState).Glyph;
     public IBrush StateBrush => RunStates.Info(RunState).Brush;
 
-    /// <summary>Failed rows show the failure text, not the generic label (myfr.md 12).</summary>
+    /// <summary>Failed rows show the failure text, not the generic label.</summary>
     public string StateLabel => RunState == FileRunState.Failed && !string.IsNullOrEmpty(RunError)
         ? RunError!
         : RunStates.Info(RunState).Label;
 
-    /// <summary>Future-phase intents are muted while a run is live; done/failed mark completion.</summary>
+    /// <summary>Completed/skipped rows and pending removals are dimmed; failed rows stay fully opaque.</summary>
     public double RowOpacity => RunState switch
     {
         FileRunState.Completed or FileRunState.Skipped => 0.5,

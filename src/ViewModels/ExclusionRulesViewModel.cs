@@ -8,8 +8,8 @@ using CommunityToolkit.Mvvm.Input;
 namespace Ixtatra.App.ViewModels;
 
 /// <summary>
-/// Working copy of the exclusion rules being edited in the settings dialog (myfr.md 8).
-/// Edits apply to the settings model only once the user saves.
+/// Working copy of the job and global exclusion rules edited in the exclusion editor window.
+/// Edits apply only once the user confirms.
 /// </summary>
 public sealed class ExclusionRulesViewModel : ObservableObject
 {

@@ -5,7 +5,7 @@ using Ixtatra.Core.Operations;
 namespace Ixtatra.App.ViewModels;
 
 /// <summary>
-/// An unrecoverable per-file failure (myfr.md 13) as shown in the run's failure summary:
+/// An unrecoverable per-file failure as shown in the run's failure summary:
 /// the file, the operation that failed, and the cause.
 /// </summary>
 public sealed class FailureItemViewModel
@@ -19,7 +19,7 @@ public sealed class FailureItemViewModel
 
     public string RelativePath { get; }
 
-    /// <summary>Copy / Encrypt / Delete / Recycle — which operation gave up (P.13).</summary>
+    /// <summary>Copy / Encrypt / Delete / Recycle — which operation gave up.</summary>
     public string OperationLabel { get; }
 
     public string Message { get; }

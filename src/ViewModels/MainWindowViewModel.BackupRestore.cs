@@ -33,7 +33,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
     {
         if (row is null || SelectedJob is null) return;
 
-        // Column-based: Match follows the right-clicked column's semantics.
+        // The chosen menu entry decides which part of the row becomes the rule.
         (ExclusionKind kind, string? pattern) = scope switch
         {
             ExclusionScope.File   => (ExclusionKind.Path,    row.RelativePath),
@@ -42,11 +42,11 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
             ExclusionScope.Pattern=> (ExclusionKind.GlobPattern, row.ExtensionGlob),
             _                     => (ExclusionKind.Path,    null),
         };
-        if (string.IsNullOrEmpty(pattern)) return;   // Selected column has nothing to add
+        if (string.IsNullOrEmpty(pattern)) return;   // The row has nothing for this entry
 
         // Skip a rule the job already holds.
-        bool alreadyInTarget = SelectedJob.Exclusions.Any(e => e.Kind == kind && string.Equals(e.Pattern, pattern, StringComparison.OrdinalIgnoreCase));
-        if (!alreadyInTarget)
+        bool alreadyInJob = SelectedJob.Exclusions.Any(e => e.Kind == kind && string.Equals(e.Pattern, pattern, StringComparison.OrdinalIgnoreCase));
+        if (!alreadyInJob)
         {
             SelectedJob.Exclusions.Add(new ExclusionRuleViewModel { Kind = kind, Pattern = pattern });
             SelectedJob.NotifyExclusionsChanged();
@@ -164,8 +164,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
     {
         try
         {
-            string file = TargetMetadataPaths.RunHistoryPath(targetPath, isSingleArchive);
-            var store = new RunHistoryStore(file);
+            var store = new RunHistoryStore(TargetMetadataPaths.RunHistoryPath(targetPath, isSingleArchive));
             await store.AppendAsync(record, ct).ConfigureAwait(false);
         }
         catch

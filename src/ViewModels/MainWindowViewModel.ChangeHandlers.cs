@@ -127,7 +127,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
         _ = SaveAppSettingsAsync();
     }
 
-    private void RunSimulate(object? param)
+    private void RepairTarget(object? param)
     {
         var clickedId = param switch
         {

@@ -112,7 +112,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
                                            () => IsSimulateRunning || (!IsBusy && CanRunJob()));
         ForcePhysicalScanCommand = new RelayCommand(() => RunOrCancel(IsSimulateRunning, () => SimulateAsync(true, null)),
                                                     () => IsSimulateRunning || (!IsBusy && CanRunJob()));
-        RepairTargetCommand = new RelayCommand<object?>(RunSimulate,
+        RepairTargetCommand = new RelayCommand<object?>(RepairTarget,
                                                        _ => IsSimulateRunning || (!IsBusy && CanRunJob()));
         RunBackupCommand = new RelayCommand(() => RunOrCancel(IsBackupRunning, RunBackupAsync),
                                             () => IsBackupRunning || (!IsBusy && CanRunJob()));

@@ -137,8 +137,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
     private async Task ExportJobsAsync()
     {
         if (_ownerWindow is null) return;
-        var provider = _ownerWindow.StorageProvider;
-        var file = await provider.SaveFilePickerAsync(new Avalonia.Platform.Storage.FilePickerSaveOptions
+        var file = await _ownerWindow.StorageProvider.SaveFilePickerAsync(new Avalonia.Platform.Storage.FilePickerSaveOptions
         {
             Title = Localization.Strings.Get("FilePicker_ExportTitle"),
             SuggestedFileName = "ixtatra-jobs.json",
@@ -153,8 +152,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
     private async Task ImportJobsAsync()
     {
         if (_ownerWindow is null) return;
-        var provider = _ownerWindow.StorageProvider;
-        var files = await provider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+        var files = await _ownerWindow.StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
         {
             Title = Localization.Strings.Get("FilePicker_ImportTitle"),
             AllowMultiple = false,
@@ -290,7 +288,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
                     }
 
 
-                    // Warning 2: Abgebrochener oder fehlgeschlagener letzter Lauf
+                    // Abgebrochener oder fehlgeschlagener letzter Lauf
                     if (!HasManifestWarning)
                     {
                         var history = await new RunHistoryStore(TargetMetadataPaths.RunHistoryPath(spec.Path, false)).LoadAsync(token);
@@ -305,15 +303,14 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
                     if (isThisTargetPhysicalScan)
                     {
                         // Only files the scan found on the target keep their prior entries.
-                        var copiedSet = diff.Items
+                        var pathsOnBothSides = diff.Items
                             .Where(it => it.Source is not null && it.Target is not null)
                             .Select(it => it.RelativePath)
                             .ToHashSet(StringComparer.OrdinalIgnoreCase);
-                        var buildId = Guid.NewGuid().ToString("N");
-                        var compressionForSpec = profile.CompressionFor(spec);
+                        var runId = Guid.NewGuid().ToString("N");
                         await PersistManifestAsync(
                             spec.Path, false, spec.Encryption, pwd,
-                            null, copiedSet, buildId, token, diff, compressionForSpec);
+                            null, pathsOnBothSides, runId, token, diff, profile.CompressionFor(spec));
                         var totalProcessed = diff.Items.Count(it => it.Target is not null);
                         Log(Localization.Strings.Format("Log_ManifestRepairedFormat", spec.Path, totalProcessed));
                     }
@@ -542,20 +539,19 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
             if (!item.CanFetch)
                 continue;
 
-            var captured = item;
-            captured.FetchCommand = new AsyncRelayCommand(async () =>
+            item.FetchCommand = new AsyncRelayCommand(async () =>
             {
-                captured.IsBusy = true;
+                item.IsBusy = true;
                 try
                 {
-                    await FetchSingleFileAsync(captured, spec, password, sourceRoot);
-                    targetDiff.NotifyFetched(captured);
+                    await FetchSingleFileAsync(item, spec, password, sourceRoot);
+                    targetDiff.NotifyFetched(item);
                 }
                 catch (Exception ex)
                 {
-                    Log(Localization.Strings.Get("Log_ErrorPrefix") + captured.RelativePath + ": " + ex.Message);
+                    Log(Localization.Strings.Get("Log_ErrorPrefix") + item.RelativePath + ": " + ex.Message);
                 }
-                finally { captured.IsBusy = false; }
+                finally { item.IsBusy = false; }
             });
         }
     }

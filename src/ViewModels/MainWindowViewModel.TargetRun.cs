@@ -94,10 +94,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
             Interlocked.Add(ref run.TotalSkipped, archiveReport.Skipped);
             Interlocked.Add(ref run.TotalFailures, archiveReport.Failures.Count);
             foreach (var failure in archiveReport.Failures)
-            {
-                var captured = failure;
-                Dispatcher.UIThread.Post(() => AddFailure(spec.Path, captured));
-            }
+                Dispatcher.UIThread.Post(() => AddFailure(spec.Path, failure));
 
             Log(Strings.Format("Log_TargetArchiveReportFormat", spec.Path, archiveReport.Copied, archiveReport.Failures.Count));
             var archiveRecord = BuildRunRecord(archiveReport, RunMode.Backup, null);
@@ -280,10 +277,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable, IRowExclu
         Interlocked.Add(ref run.TotalRestored, report.Restored);
         Interlocked.Add(ref run.TotalFailures, report.Failures.Count);
         foreach (var failure in report.Failures)
-        {
-            var captured = failure;
-            Dispatcher.UIThread.Post(() => AddFailure(spec.Path, captured));
-        }
+            Dispatcher.UIThread.Post(() => AddFailure(spec.Path, failure));
 
         Log(Strings.Format(
             "Log_TargetReportFormatExt",

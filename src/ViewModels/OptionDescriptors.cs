@@ -12,7 +12,6 @@ public sealed record OnlyOnTargetOption(OnlyOnTargetPolicy Kind, string Label, s
 /// </summary>
 public static class OptionDescriptors
 {
-    // P9: UI texts now from the Strings catalogue (locale-neutral Core identifiers stay untranslated).
     /// <summary>Display text for a target system class.</summary>
     public static string DescribeSystemType(TargetSystemType type) => type switch
     {
@@ -26,9 +25,9 @@ public static class OptionDescriptors
     };
 
     /// <summary>
-    /// P9 (P-5.3): preset-specific tuning tip — the settings the target class actually changes
-    /// (per-file vs volume handle caveat, log-buffer strategy, utilization choice), shown in the
-    /// Systemtypen info panel so the classes are distinguishable and explainable.
+    /// Preset-specific tuning tip — the settings the target class actually changes
+    /// (per-file vs volume handle caveat, log-buffer strategy, utilization choice), shown under the
+    /// system type choice so the classes are distinguishable and explainable.
     /// </summary>
     public static string TuningTipFor(TargetSystemType type) => type switch
     {
@@ -70,9 +69,8 @@ public static class OptionDescriptors
         _ => "", // shouldn't happen — slider only goes 0..9
     };
 
-    // P9-D (propagating the ZIP Explorer-compat principle): a plain-language note shown beside
-    // the encryption control — makes the format trade-offs transparent at the point of choice.
-    // Per-mode text via the Strings catalogue.
+    // A plain-language note shown beside the encryption control — makes the format trade-offs
+    // transparent at the point of choice.
     /// <summary>Explorer-compatibility hint for the selected encryption mode.</summary>
     public static string ExplorerCompatHintFor(EncryptionMode mode) => mode switch
     {
@@ -133,7 +131,7 @@ public static class OptionDescriptors
             Localization.Strings.Get("OnlyOnTarget_Skip_Description")),
     ];
 
-    /// <summary>P4 encryption modes; descriptions per the Part-5 copy table (P9 catalogue).</summary>
+    /// <summary>Encryption modes with their titles and descriptions.</summary>
     public static IReadOnlyList<EncryptionModeOption> EncryptionModes { get; } =
     [
         new(EncryptionMode.None,
@@ -176,8 +174,8 @@ public static class OptionDescriptors
     ];
 
     /// <summary>
-    /// P9 archive compression choice (UR-31.4) — contextual titles + plain explanations per option
-    /// (P-5.3; catalogue Comp_* keys).
+    /// Archive compression choice — contextual titles + plain explanations per option
+    /// (catalogue Comp_* keys).
     /// </summary>
     public static IReadOnlyList<CompressionAlgorithmOption> CompressionAlgorithms { get; } =
     [

@@ -8,9 +8,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 namespace Ixtatra.App.ViewModels;
 
 /// <summary>
-/// P7 UR-9 — wandelt einen Core-<see cref="RunRecord"/> in anzeigefertige Strings (Startzeit, Dauer,
-/// Dateien, Datenmenge, Durchsatz, Status) um. Kultur am Anzeige-Punkt (ADR-12 — Core liefert
-/// rohe Werte).
+/// Wandelt einen Core-<see cref="RunRecord"/> in anzeigefertige Strings (Startzeit, Dauer,
+/// Dateien, Datenmenge, Durchsatz, Status) um. Kultur am Anzeige-Punkt (Core liefert rohe Werte).
 /// </summary>
 public sealed class RunHistoryEntryViewModel
 {
@@ -80,7 +79,7 @@ public sealed class RunHistoryEntryViewModel
 }
 
 /// <summary>
-/// P7 UR-9 — lädt die Lauf-History eines Ziels und hält sie (neueste zuerst) als
+/// Lädt die Lauf-History eines Ziels und hält sie (neueste zuerst) als
 /// <see cref="RunHistoryEntryViewModel"/> bereit.
 ///
 /// <para>Das <c>CancellationToken</c> wird an den <see cref="RunHistoryStore"/> weitergereicht;

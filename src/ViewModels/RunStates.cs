@@ -6,14 +6,14 @@ using Ixtatra.Core.Coordination;
 
 namespace Ixtatra.App.ViewModels;
 
-/// <summary>Glyph/Text/Farb-Eintrag je <see cref="FileRunState"/> für die Live-Statusliste (UR-8.5).</summary>
+/// <summary>Glyph/Text/Farb-Eintrag je <see cref="FileRunState"/> für die Live-Statusliste.</summary>
 public sealed record RunStateInfo(string Glyph, string Label, IBrush Brush);
 
 /// <summary>
-/// <para>Nicht-Farb-Redundanz (Art. 59 / D-24, Q-25-Lückenschluss): je Zustand ein Glyph und ein
+/// <para>Nicht-Farb-Redundanz: je Zustand ein Glyph und ein
 /// Text (Farbe allein reicht nicht). Idle (grau), InProgress (blau), Completed (grün ✓),
 /// Failed (rot ✗), Skipped (grau ·).</para>
-/// <para>P9 (P-5.6): Status-Texte kommen aus dem Strings-Katalog und sind übersetzbar.</para>
+/// <para>Status-Texte kommen aus dem Strings-Katalog und sind übersetzbar.</para>
 /// </summary>
 public static class RunStates
 {

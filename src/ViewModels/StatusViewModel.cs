@@ -169,8 +169,8 @@ public partial class StatusViewModel : ViewModelBase
             return;
         }
 
-        var mPath = TargetMetadataPaths.ManifestPath(t.Path, t.IsSingleArchive, encrypted);
-        if (!File.Exists(mPath))
+        var manifestPath = TargetMetadataPaths.ManifestPath(t.Path, t.IsSingleArchive, encrypted);
+        if (!File.Exists(manifestPath))
         {
             HasManifestNote = true;
             ManifestNote = Localization.Strings.Get("Status_NoManifestYet");
@@ -187,8 +187,8 @@ public partial class StatusViewModel : ViewModelBase
         try
         {
             var store = new ManifestStore(t.Path, t.IsSingleArchive, spec.Encryption, pwd);
-            var m = await Task.Run(() => store.LoadAsync(ct), ct).ConfigureAwait(true);
-            if (m is null)
+            var manifest = await Task.Run(() => store.LoadAsync(ct), ct).ConfigureAwait(true);
+            if (manifest is null)
             {
                 HasManifestNote = true;
                 ManifestNote = encrypted
@@ -198,9 +198,9 @@ public partial class StatusViewModel : ViewModelBase
             }
 
             HasManifest = true;
-            ManifestEntryCount = m.Entries.Count;
-            ManifestGeneratedDisplay = m.GeneratedAtUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm", CultureInfo.CurrentCulture);
-            ManifestHashAlgorithm = m.HashAlgorithm == HashAlgorithmKind.Xxhash3_128 ? "xxh3-128" : m.HashAlgorithm.ToString();
+            ManifestEntryCount = manifest.Entries.Count;
+            ManifestGeneratedDisplay = manifest.GeneratedAtUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm", CultureInfo.CurrentCulture);
+            ManifestHashAlgorithm = manifest.HashAlgorithm == HashAlgorithmKind.Xxhash3_128 ? "xxh3-128" : manifest.HashAlgorithm.ToString();
             ManifestSummary = $"{ManifestEntryCount:N0} · {ManifestGeneratedDisplay}";
         }
         catch (Exception ex) when (ex is not OperationCanceledException)

@@ -44,7 +44,7 @@ public partial class TargetEditorViewModel : ViewModelBase
     /// OnEncryptionModeChanged overwrites this only while it still holds one of the known default
     /// extensions, so a typed custom extension survives a mode switch.
     /// </summary>
-    [ObservableProperty] private string _encryptionExtension = ".zip";
+    [ObservableProperty] private string _encryptionExtension = EncryptionDefaults.ZipExtension;
     [ObservableProperty] private int _aesKeySize = 256;
     [ObservableProperty] private string _password = "";
     [ObservableProperty] private bool _rememberPassword;
@@ -119,8 +119,6 @@ public partial class TargetEditorViewModel : ViewModelBase
     public bool NeedsPassword => Format.NeedsPassword;
     public bool IsSingleArchive => Format.IsSingleArchive;
     public bool UsesPerFileExtension => Format.UsesPerFileExtension;
-    /// <summary>Compat alias — prefer <see cref="UsesPerFileExtension"/>.</summary>
-    public bool UsesEncryptedExtension => UsesPerFileExtension;
 
     // ---- compression ----
 
@@ -155,13 +153,13 @@ public partial class TargetEditorViewModel : ViewModelBase
 
     /// <summary>True for a password-protected per-file mode that still uses the default <c>.zip</c> name, which Explorer would try to open.</summary>
     public bool ExtensionIsExplorerMisleading => Format.UsesPerFileExtension && Format.NeedsPassword
-        && string.Equals(EncryptionExtension, ".zip", System.StringComparison.OrdinalIgnoreCase);
+        && string.Equals(EncryptionExtension, EncryptionDefaults.ZipExtension, System.StringComparison.OrdinalIgnoreCase);
 
     // ---- mixed-extension hint & rename-all (Add/Edit only — sits right under the Target folder) ----
 
     [ObservableProperty] private string _legacyFilesHint = "";
     [ObservableProperty] private bool _legacyRenameSafe;     // gates renaming the OTHER extension → the chosen one
-    [ObservableProperty] private int _legacyTotalCount;      // donut/summary: files found by the probe
+    [ObservableProperty] private int _legacyTotalCount;      // files found by the probe
     /// <summary>
     /// True while RenameLegacyAsync runs. It makes CanRenameLegacy false, which disables the
     /// command for the duration.
@@ -260,7 +258,7 @@ public partial class TargetEditorViewModel : ViewModelBase
     /// resolves it. Nothing is cached, so the values always match the current fields once
     /// RecalcEffective raises them.
     /// </summary>
-    public string EffectiveBufferDisplay => FormatKB(EffectiveTuning.BufferSizeBytes);
+    public string EffectiveBufferDisplay => FormatByteSize(EffectiveTuning.BufferSizeBytes);
     public int EffectiveParallelism => EffectiveTuning.Parallelism;
     public int EffectiveMaxRetries => EffectiveTuning.MaxRetries;
     public int EffectiveRetryDelayMs => EffectiveTuning.RetryInitialDelayMs;
@@ -272,7 +270,7 @@ public partial class TargetEditorViewModel : ViewModelBase
     /// decimal, e.g. 1,572,864 gives "1.5 MB" and 3,145,728 gives "3 MB". The decimal separator
     /// follows the current culture.
     /// </summary>
-    private static string FormatKB(int bytes)
+    private static string FormatByteSize(int bytes)
     {
         if (bytes < 1024) return bytes + " B";
         if (bytes < 1024 * 1024) return (bytes / 1024) + " KB";
@@ -311,12 +309,12 @@ public partial class TargetEditorViewModel : ViewModelBase
         // view-model properties.
         var path = Path;
         var ext = EncryptionExtension;
-        var secured = UsesPerFileExtension;
+        var usesPerFileExtension = UsesPerFileExtension;
         var pwd = NeedsPassword ? Password : null;
 
         // Clears the hint synchronously when no probe applies: the mode has no per-file extension,
         // or the path or extension is blank. Any earlier probe has already been cancelled above.
-        if (!secured || string.IsNullOrWhiteSpace(path) || string.IsNullOrWhiteSpace(ext))
+        if (!usesPerFileExtension || string.IsNullOrWhiteSpace(path) || string.IsNullOrWhiteSpace(ext))
         {
             LegacyFilesHint = "";
             LegacyRenameSafe = false;
@@ -421,7 +419,6 @@ public partial class TargetEditorViewModel : ViewModelBase
         if (UsesPerFileExtension && EncryptionDefaults.IsKnownDefault(EncryptionExtension))
             EncryptionExtension = EncryptionDefaults.DefaultExtensionFor(value);
         OnPropertyChanged(nameof(NeedsPassword));
-        OnPropertyChanged(nameof(UsesEncryptedExtension));
         OnPropertyChanged(nameof(UsesPerFileExtension));
         OnPropertyChanged(nameof(IsSingleArchive));
         OnPropertyChanged(nameof(RecycleBinAvailable));
@@ -585,7 +582,7 @@ public partial class TargetEditorViewModel : ViewModelBase
         // An explicit spec.Compression wins over the job-level fallback. Normalize then adjusts
         // either one to what the target's format supports.
         var compression = format.Normalize(spec.Compression ?? CompressionSettings.FromLegacyLevel(legacyJobLevel));
-        var vm = new TargetEditorViewModel
+        return new TargetEditorViewModel
         {
             Id = spec.Id == System.Guid.Empty ? System.Guid.NewGuid() : spec.Id,
             Name = spec.Name ?? "",
@@ -606,6 +603,5 @@ public partial class TargetEditorViewModel : ViewModelBase
             CompressionAlgorithm = compression.Algorithm,
             CompressionLevel = compression.Level,
         };
-        return vm;
     }
 }
